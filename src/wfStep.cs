@@ -1,0 +1,1015 @@
+using System;
+using cz.belletix.db;
+using JamesBase;
+using System.Data;
+using cz.belletix.workflow.workflowbase.TypedDataSets;
+
+namespace cz.belletix.workflow.workflowbase
+{
+	public class wfStep : wfObject
+	{
+		public tdsStep DS;
+
+		public tdsStep.STEPRow DR
+		{
+			get
+			{
+				return this.DS.STEP[0];
+			}
+		}
+
+							
+        public string Name
+        {
+            get { return this.DR.NAME; }
+            set {
+                    // The changed flag is sticky: setting the same value again never clears it,
+                    // and only a successful Save resets it.
+                    this.mIsChanged = this.mIsChanged || ( value != this.DR.NAME);
+                    this.DR.NAME = value; }
+        }
+
+        public string Code
+        {
+            get { return this.DR.CODE; }
+            set {
+                    this.mIsChanged = this.mIsChanged || ( value != this.DR.CODE);
+                    this.DR.CODE = value; }
+        }
+
+        public Int64 IdStepTemplate
+        {
+            get { return this.DR.IDSTEPTEMPLATE; }
+            set {
+                    this.mIsChanged = this.mIsChanged || ( value != this.DR.IDSTEPTEMPLATE);
+                    this.DR.IDSTEPTEMPLATE = value; }
+        }
+
+        public Int64 IdProcess
+        {
+            get { return this.DR.IDPROCESS; }
+            set {
+                    this.mIsChanged = this.mIsChanged || ( value != this.DR.IDPROCESS);
+                    this.DR.IDPROCESS = value; }
+        }
+
+        public Int64 IdStepGroup
+        {
+            get { return this.DR.IDSTEPGROUP; }
+            set {
+                    this.mIsChanged = this.mIsChanged || ( value != this.DR.IDSTEPGROUP);
+                    this.DR.IDSTEPGROUP = value; }
+        }
+
+        public string StateCode
+        {
+            get { return this.DR.STATECODE; }
+            set {
+                    this.mIsChanged = this.mIsChanged || ( value != this.DR.STATECODE);
+                    this.DR.STATECODE = value; }
+        }
+
+        #region Constructors
+
+        public wfStep(DBLib LibDb, Int64 ID) : base( LibDb, ID)
+		{}
+
+		public wfStep(DBLib LibDb) : base( LibDb)
+		{
+            this.createNewDsRow();
+        }
+
+        protected override void setMyEntity()
+        {
+            this.mEntity = "Step";
+        }
+
+        /// <summary>
+        /// Creates the one-row dataset for a new step, with DBNulls replaced so that the typed
+        /// getters do not throw.
+        /// </summary>
+        protected override void createNewDsRow()
+        {
+            this.DS = new tdsStep();
+            tdsStep.STEPRow NewRow = this.DS.STEP.NewSTEPRow();
+            this.DS.STEP.AddSTEPRow(NewRow);
+            jmsObject.ReplaceDBNulls(this.DS);
+        }
+        #endregion
+
+        public override bool Load(Int64 id)
+        {
+            this.CallLoadEvent(this);
+			
+			// NAME and STATECODE are the values valid at load time, resolved for the current
+			// language.
+			string sqlLoad = @"SELECT IDSTEPTEMPLATE, IDPROCESS, IDSTEPGROUP, CODE, GetObjectStateCode(IDSTEP, @NOW) STATECODE, GetObjectName(IDSTEP, @CODELANG, @NOW) NAME FROM STEP WHERE IDSTEP = @ID";
+            ParameterCollection altr = new ParameterCollection(this.mDB);
+			altr.AddLong("ID",id);
+            altr.AddString("CODELANG", this.mCodeLanguage);
+            altr.AddDateTime("NOW", DateTime.Now);
+
+            this.DS = new tdsStep();
+			this.DB.FillDataTable(this.DS.STEP, sqlLoad, altr);
+			jmsObject.ReplaceDBNulls(this.DS);
+			// The step counts as loaded only when exactly one row comes back. Otherwise ID is
+			// reset to 0.
+			if (this.DS.STEP.Rows.Count == 1)
+            {
+				this.mID = id;
+				this.mIsLoaded = true;
+				return true;
+			}
+			this.mID = 0;
+			this.mIsLoaded = false;
+
+			return false;
+        }
+
+		[Obsolete ("Use method Save(Int64 aIdUser) instead.", true)]
+		public override Int64 Save()
+		{
+			return 0;
+		}
+
+        public Int64 Save(Int64 IdUser)
+        {
+            return this.Save(IdUser, false);
+        }
+
+        /// <summary>
+        /// Returns 0 without writing when nothing has changed and bSaveAlways is false. Returns the
+        /// id on success, or a negative code on failure, in which case LastError holds the
+        /// exception.
+        /// </summary>
+        public Int64 Save(Int64 IdUser, Boolean bSaveAlways)
+        {
+            if (!this.mIsChanged && !bSaveAlways)
+                return 0;
+			
+						
+			this.CallSaveEvent(this);
+
+			bool bIsTransactionOpen = this.DB.IsTransactionOpen;
+            if (!bIsTransactionOpen)
+                this.DB.BeginTransaction();
+
+            String logStmt;
+			// A forced id counts as a creation even when the id is positive, so the change is
+			// logged as STEP_CREATED.
+			if( this.mID <= 0 || this.mIsIDForced)
+				logStmt = @"STEP_CREATED";
+			else
+				logStmt = @"STEP_UPDATED";
+			
+			
+			
+			ParameterCollection altr = new ParameterCollection(this.DB);
+							
+			altr.AddLong("IDSTEPTEMPLATE", this.IdStepTemplate);
+			altr.AddLong("IDPROCESS", this.IdProcess);
+			altr.AddLong("IDSTEPGROUP", this.IdStepGroup);
+			altr.AddString("CODE", this.Code);
+			
+			try
+			{
+				this.DR.IDSTEP = this.mDB.InsertOrUpdateRecord( this.Entity, "step", "IDSTEP", this.mID, altr);
+				this.mID = this.DR.IDSTEP;
+				
+				jmsException.MinusCheck( this.SetLog(logStmt, IdUser), "Log failed.", this);
+
+                // The name and state are not columns of STEP. They are stored through the
+                // object-name and object-state records, which is why Load reads them back through
+                // GetObjectName and GetObjectStateCode.
+                this.SetObjectName(this.Name, IdUser);
+                this.SetObjectState(this.StateCode, IdUser);
+
+                if (!bIsTransactionOpen)
+                    this.DB.CommitTransaction();
+
+                this.mIsChanged = false;
+            }
+            catch( Exception ex)
+			{
+                try
+                {
+                    // This rolls back even a transaction that the caller opened.
+                    this.DB.RollbackTransaction();
+                }
+                catch
+                {
+                    //swallow this exception - it happens when a user is not allowed to insert a new Workflow record
+                    //but I need to keep the error of the Step insert (there can be trigger failures, for instance)
+                }
+                this.mLastError = ex;
+                // A jmsException carries its own negative code. Any other exception maps to -1001.
+                return ex is jmsException ? ((jmsException)ex).RetId : -1001;
+            }
+
+			return this.ID;
+		}
+
+        public Int64 GetNextStepId(bool skipCanceled)
+        {
+            return GetNextStepId(skipCanceled, String.Empty);
+        }
+
+        static public Int64 GetNextStepId(DBLib DB, Int64 idStep, bool skipCanceled)
+        {
+            return GetNextStepId(DB, idStep, skipCanceled, String.Empty);
+        }
+
+        public Int64 GetNextStepId(bool skipCanceled , string codeNextStepTemplate)
+        {
+            return GetNextStepId(this.DB, this.ID, skipCanceled, codeNextStepTemplate);
+        }
+
+        /// <summary>
+        /// Returns the id of the only currently valid successor. It returns Int64.MinValue when
+        /// there are none or when there is more than one, so a branching step yields no result.
+        /// </summary>
+        static public Int64 GetNextStepId(DBLib DB, Int64 idStep, bool skipCanceled, string codeNextStepTemplate)
+        {
+            string txtSel = string.Empty;
+
+
+            // An empty template code means any successor is accepted.
+            if (codeNextStepTemplate!=string.Empty)
+            {
+                txtSel = @"SELECT SQ.IDSTEPAFTER FROM STEPSEQUENCE SQ JOIN STEP S ON (SQ.IDSTEPAFTER = S.IDSTEP) JOIN STEPTEMPLATE ST ON (S.IDSTEPTEMPLATE = ST.IDSTEPTEMPLATE) WHERE SQ.IDSTEPBEFORE = @ID AND @NOW BETWEEN SQ.VALIDFROM AND SQ.VALIDTO AND ST.CODE = @STEPTEMPLATECODE";                
+            }
+            else
+            {
+                txtSel = @"SELECT SQ.IDSTEPAFTER FROM STEPSEQUENCE SQ WHERE SQ.IDSTEPBEFORE = @ID AND @NOW BETWEEN SQ.VALIDFROM AND SQ.VALIDTO";                
+            }
+            
+            ParameterCollection altr = new ParameterCollection(DB);
+            altr.AddLong("ID", idStep);
+            altr.AddDateTime("NOW", DateTime.Now);
+            if (codeNextStepTemplate != string.Empty)
+                altr.AddString("STEPTEMPLATECODE", codeNextStepTemplate);       
+
+            if (skipCanceled)
+            {
+                txtSel += " AND GetObjectStateCode(IDSTEPAFTER, @NOW) <> @STATECODE";   
+                altr.AddString("STATECODE", "CANCELED");
+            }
+
+            DataTable dt = new DataTable();
+            DB.FillDataTable(dt, txtSel, altr);
+
+            if (dt.Rows.Count == 1)
+            {
+                return Convert.ToInt64(dt.Rows[0]["IDSTEPAFTER"]);
+            }
+            else
+                return Int64.MinValue;
+        }
+
+
+		public Int64 GetPreviousStepId(bool skipCanceled)
+		{
+			string txtSel = @"SELECT IDSTEPBEFORE FROM STEPSEQUENCE WHERE IDSTEPAFTER = @ID AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+            ParameterCollection altr = new ParameterCollection(this.DB);
+            altr.AddLong("ID", this.ID);
+            altr.AddDateTime("NOW", DateTime.Now);
+
+            if (skipCanceled)
+            {
+                txtSel += " AND GetObjectStateCode(IDSTEPBEFORE, @NOW) <> @STATECODE";
+                altr.AddString("STATECODE", "CANCELED");
+            }
+
+			DataTable dt = new DataTable();
+			this.DB.FillDataTable(dt, txtSel, altr);
+			
+			// The same rule applies as for successors: a result is given only for exactly one
+			// predecessor, and Int64.MinValue otherwise.
+			if (dt.Rows.Count == 1)
+				return Convert.ToInt64(dt.Rows[0]["IDSTEPBEFORE"]);
+			else
+				return Int64.MinValue;
+		}
+
+		/// <summary>
+		/// Adding an owner who is already current is idempotent, and the existing STEPOWNER id is
+		/// returned. A new owner stays valid until wfConst.MaxDate.
+		/// </summary>
+		public Int64 AddStepOwner(Int64 idUserOwner, Int64 idUser)
+        {
+			string sqlUpd;
+            bool bIsTransactionOpen = this.DB.IsTransactionOpen;
+            if (!bIsTransactionOpen)
+                this.DB.BeginTransaction();
+			
+			sqlUpd = @"SELECT IDSTEPOWNER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+			ParameterCollection altr = new ParameterCollection(this.DB);
+			altr.AddLong("IDSTEP", this.ID);
+			altr.AddLong("IDUSER", idUserOwner);		
+			altr.AddDateTime("NOW", DateTime.Now);		
+			
+			DataTable dtf = new DataTable();
+			this.DB.FillDataTable(dtf, sqlUpd, altr);
+			
+			if (dtf.Rows.Count != 0)
+			{
+				if (!bIsTransactionOpen)
+					this.DB.CommitTransaction();
+				return Convert.ToInt64(dtf.Rows[0]["IDSTEPOWNER"]);
+			}
+			
+			Int64 idStepOwner = 0;
+			altr = new ParameterCollection(this.DB);
+			altr.AddLong("IDSTEP", this.ID);
+			altr.AddLong("IDUSER", idUserOwner);
+			altr.AddDateTime("VALIDFROM", DateTime.Now);
+			altr.AddDateTime("VALIDTO", wfConst.MaxDate);
+
+			// An id of 0 makes InsertOrUpdateRecord insert a new row.
+			idStepOwner = this.DB.InsertOrUpdateRecord( "StepOwner", "stepowner", "IdStepOwner", idStepOwner, altr);
+            
+            if (!bIsTransactionOpen)
+                this.DB.CommitTransaction();
+
+			return idStepOwner;
+        }
+
+        /// <summary>
+        /// Replaces all current owners with idUserOwner. Other owners end one second before now,
+        /// and the owner's existing row, if any, is kept.
+        /// </summary>
+        public Int64 SetStepOwner(Int64 idUserOwner, Int64 idUser)
+        {
+            bool bIsTransactionOpen = this.DB.IsTransactionOpen;
+            if (!bIsTransactionOpen)
+                this.DB.BeginTransaction();
+
+            string sqlUpd = @"UPDATE STEPOWNER SET VALIDTO = @VALIDTO WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDUSER <> @IDUSER";            
+            ParameterCollection altr = new ParameterCollection(this.DB);
+
+            altr.AddLong("IDSTEP", this.ID);
+            altr.AddLong("IDUSER", idUserOwner);
+            altr.AddDateTime("VALIDTO", DateTime.Now.AddSeconds(-1));
+            altr.AddDateTime("NOW", DateTime.Now);
+            this.DB.ExecuteNonQuery(sqlUpd, altr);
+
+            Int64 idStepOwner = AddStepOwner(idUserOwner, idUser);
+
+            if (!bIsTransactionOpen)
+                this.DB.CommitTransaction();
+
+            return idStepOwner;
+
+        }
+
+		public DataTable getStepOwners()
+		{
+			string sel = @"SELECT IDUSER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+			ParameterCollection altr = new ParameterCollection(this.DB);
+			altr.AddLong("IDSTEP", this.ID);
+			altr.AddDateTime("NOW", DateTime.Now);
+			
+			DataTable dt = new DataTable();
+			this.DB.FillDataTable(dt, sel, altr);
+			return dt;
+		}
+
+		static public Int64  [] getAllowedUserGroupsToAct(DBLib DB, Int64 idStep)
+		{
+			string sel = @"SELECT DISTINCT AUGTA.IDUSERGROUP FROM STEP S JOIN ALLOWEDUSERGROUPTOACT AUGTA ON (S.IDSTEPTEMPLATE = AUGTA.IDSTEPTEMPLATE) WHERE S.IDSTEP = @IDSTEP AND @NOW BETWEEN AUGTA.VALIDFROM AND AUGTA.VALIDTO";
+			ParameterCollection altr = new ParameterCollection(DB);
+			altr.AddLong("IDSTEP", idStep);
+			altr.AddDateTime("NOW", DateTime.Now);
+			
+			DataTable dt = new DataTable();
+			DB.FillDataTable(dt, sel, altr);
+			Int64 [] ret = new Int64 [dt.Rows.Count];
+			int i = 0;
+			foreach(DataRow dr in dt.Rows)
+			{
+				ret[i] = Convert.ToInt64(dr["IDUSERGROUP"]);
+				i++;
+			}
+			return ret;
+		}
+
+        static public Int64[] getAllowedUserGroupsToAct(DBLib aDb, String aStepTemplateCode)
+        {
+            string sel = @"SELECT DISTINCT AUGTA.IDUSERGROUP FROM STEPTEMPLATE S JOIN ALLOWEDUSERGROUPTOACT AUGTA ON (S.IDSTEPTEMPLATE = AUGTA.IDSTEPTEMPLATE) WHERE S.CODE = @STEPCODE AND @NOW BETWEEN AUGTA.VALIDFROM AND AUGTA.VALIDTO";
+            ParameterCollection altr = new ParameterCollection(aDb);
+            altr.AddString("STEPCODE", aStepTemplateCode);
+            altr.AddDateTime("NOW", DateTime.Now);
+
+            DataTable dt = new DataTable();
+            aDb.FillDataTable(dt, sel, altr);
+            Int64[] ret = new Int64[dt.Rows.Count];
+            int i = 0;
+            foreach (DataRow dr in dt.Rows)
+            {
+                ret[i] = Convert.ToInt64(dr["IDUSERGROUP"]);
+                i++;
+            }
+            return ret;
+        }
+
+		static public Int64  [] getStepOwners(DBLib DB, Int64 idProcess, string CodeStepTemplate)
+		{
+			// Cancelled steps are excluded. Owners whose validity is most recent come first.
+			string sel = @"SELECT SO.IDUSER FROM STEP S 
+							JOIN STEPTEMPLATE ST ON (S.IDSTEPTEMPLATE = ST.IDSTEPTEMPLATE)
+							JOIN STEPOWNER SO ON (S.IDSTEP = SO.IDSTEP) 
+							WHERE S.IDPROCESS = @IDPROCESS AND ST.CODE = @STEPTEMPLATECODE 
+								AND GetObjectStateCode(S.IDSTEP, @NOW) != @STATECANCELED
+								AND @NOW BETWEEN SO.VALIDFROM AND SO.VALIDTO
+							ORDER BY SO.VALIDTO DESC, SO.VALIDFROM DESC "; 
+							
+			
+			ParameterCollection altr = new ParameterCollection(DB);
+			altr.AddLong("IDPROCESS", idProcess);
+			altr.AddString("STEPTEMPLATECODE", CodeStepTemplate);
+			altr.AddString("STATECANCELED", "CANCELED");
+			altr.AddDateTime("NOW", DateTime.Now);
+			
+			DataTable dt = new DataTable();
+			DB.FillDataTable(dt, sel, altr);
+			Int64 [] ipStepOwners = new Int64 [dt.Rows.Count];
+			int i = 0;
+			foreach(DataRow dr in dt.Rows)
+			{
+				ipStepOwners[i] = Convert.ToInt64(dr["IDUSER"]);
+				i++;
+			}
+			return ipStepOwners;
+		}
+
+		static public Int64 getStepOwner(DBLib DB,  Int64 idStep)
+		{
+			string sel = @"SELECT * FROM STEPOWNER WHERE IDSTEP IN (@IDSTEP) AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+			ParameterCollection altr = new ParameterCollection(DB);
+			altr.AddLong("IDSTEP", idStep);
+			altr.AddDateTime("NOW", DateTime.Now);
+			
+			DataTable dt = new DataTable();
+			DB.FillDataTable(dt, sel, altr);
+
+			// Throws when the step has no current owner. When there are several, the first row
+			// returned wins.
+			return Convert.ToInt64(dt.Rows[0]["IDUSER"]);
+		}
+		
+		/// <summary>
+		/// Returns an empty string when the step was not loaded or when the template is not valid
+		/// now.
+		/// </summary>
+		public string getCodeStepTemplate()
+		{
+			string ret = string.Empty;
+			if( this.mIsLoaded)
+			{
+				string sel = @"SELECT CODE FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE = @id AND @now BETWEEN VALIDFROM AND VALIDTO ";
+				ParameterCollection altr = new ParameterCollection(this.DB);
+				altr.AddLong("id", this.IdStepTemplate);
+				altr.AddDateTime("NOW", DateTime.Now);
+				
+				DataTable dt = new DataTable();
+				this.DB.FillDataTable(dt, sel, altr);
+
+				if (dt.Rows.Count == 1)
+					ret = Convert.ToString(dt.Rows[0]["CODE"]);
+			}
+			return ret;
+		}
+
+		public bool CanUserActStep(Int64 idUser)
+		{
+            string sel = @"SELECT COUNT(1) CNT FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+            ParameterCollection altr = new ParameterCollection(this.DB);
+			altr.AddLong("IDSTEP", this.ID);
+			altr.AddLong("IDUSER", idUser);
+			altr.AddDateTime("NOW", DateTime.Now);
+
+			DataTable dt = new DataTable();
+			this.DB.FillDataTable(dt, sel, altr);
+
+			return Convert.ToInt64(dt.Rows[0]["CNT"]) > 0;
+		}
+
+		/// <summary>
+		/// Only steps in the INPROCESS state accept open, close, next, and back actions.
+		/// </summary>
+		public bool CanStepBeActed()
+		{			
+            return StateCode == "INPROCESS";			
+
+		}
+
+		/// <summary>
+		/// Records the action as of now and throws the action's LastError when saving fails.
+		/// </summary>
+		public Int64 InsertStepAction(string codeActType, Int64 IdUser)
+		{
+			wfStepAction sa = new wfStepAction(this.DB);
+			sa.IdStep = this.ID;
+			sa.IdUser = IdUser;
+			sa.IdActType = wfList.GetIdActType(this.DB, codeActType);
+			sa.ActionDate = DateTime.Now;
+
+			Int64 saId = sa.Save(IdUser);
+			if (saId < 0)
+				throw sa.LastError;
+			
+			return saId;
+		}
+
+		/// <summary>
+		/// Logs OPEN, moves the step to INPROCESS, and adds each owner. It reuses a surrounding
+		/// transaction, and otherwise commits its own. Any error rolls back the whole transaction
+		/// and is rethrown wrapped.
+		/// </summary>
+		public StepActionResult OpenStep(Int64 idUser, Int64 [] idStepOwners, bool ignoreRights)
+		{
+			try
+			{
+				if (!ignoreRights)
+				{
+					// This check requires the step to already be INPROCESS, so a normal open
+					// passes only for a step that is already open. Callers that open a new step
+					// pass ignoreRights as true.
+					if (!this.CanStepBeActed())
+						return StepActionResult.INVALID_STEP_STATE;
+				}
+				
+				bool bIsTransactionOpen = this.DB.IsTransactionOpen;
+				if (!bIsTransactionOpen)
+					this.DB.BeginTransaction();
+
+				InsertStepAction("OPEN", idUser);
+				SetObjectState("INPROCESS", idUser);
+				for(int i = 0; i < idStepOwners.Length; i++)
+				{
+					if (AddStepOwner(idStepOwners[i], idUser) < 0)
+						throw this.LastError;
+				}
+
+				if (!bIsTransactionOpen)
+					this.DB.CommitTransaction();
+
+				return StepActionResult.ACTION_OK;
+			}
+			catch(Exception e)
+			{
+				try
+				{
+					this.DB.RollbackTransaction();
+				}
+				catch
+				{}
+				throw new Exception(e.Message, e);
+			}
+		}
+
+		public StepActionResult CloseStep(Int64 idUser, bool ignoreRights)
+		{
+			try
+			{
+				if (!ignoreRights)
+				{
+					if (!this.CanStepBeActed())
+						return StepActionResult.INVALID_STEP_STATE;
+
+					if (!this.CanUserActStep(idUser))
+						return StepActionResult.USER_NOT_STEP_OWNER;
+				}
+				
+				bool bIsTransactionOpen = this.DB.IsTransactionOpen;
+				if (!bIsTransactionOpen)
+					this.DB.BeginTransaction();
+
+				InsertStepAction("CLOSE", idUser);
+				SetObjectState("CLOSED", idUser);
+
+				if (!bIsTransactionOpen)
+					this.DB.CommitTransaction();
+
+				return StepActionResult.ACTION_OK;
+			}
+			catch(Exception e)
+			{
+				try
+				{
+					this.DB.RollbackTransaction();
+				}
+				catch
+				{}
+				throw new Exception(e.Message, e);
+			}
+		}
+
+        public StepActionResult MoveOnNextStep(Int64 idUser, Int64[] idNextStepOwners, bool ignoreRights)
+        { return MoveOnNextStep( idUser,  idNextStepOwners, string.Empty, ignoreRights);
+        }
+
+		/// <summary>
+		/// Advances to the single live, non-cancelled successor: it logs NEXT, closes this step,
+		/// and opens the successor with the given owners. When codeNextStepTemplate is not empty,
+		/// it restricts the successor to that template code.
+		/// </summary>
+		public StepActionResult MoveOnNextStep(Int64 idUser, Int64 [] idNextStepOwners, string codeNextStepTemplate, bool ignoreRights)
+		{
+			try
+			{
+				if (!ignoreRights)
+				{
+					if (!this.CanStepBeActed())
+						return StepActionResult.INVALID_STEP_STATE;
+					if (!this.CanUserActStep(idUser))
+						return StepActionResult.USER_NOT_STEP_OWNER;
+				}
+
+				Int64 idNextStep = this.GetNextStepId(true, codeNextStepTemplate);
+				wfStep nextStep = new wfStep(this.DB, idNextStep);
+				// Int64.MinValue means there were zero successors or more than one match. The
+				// wfStep is built before this check, so it is loaded with that id and simply ends
+				// up not loaded.
+				if (idNextStep == Int64.MinValue || !nextStep.IsLoaded)
+					return StepActionResult.UNABLE_FIND_NEXT_STEP;
+
+				bool bIsTransactionOpen = this.DB.IsTransactionOpen;
+				if (!bIsTransactionOpen)
+					this.DB.BeginTransaction();
+
+				//založení:
+				//před vykonáním akce je krok ve stavu aktivní, proto nemusím kontrolovat stav kroku zdrojového
+				//proto NEXT z tohoto kroku do cílového kroku
+				//proto CLOSE tohoto kroku
+				//proto OPEN cílového kroku
+				InsertStepAction("NEXT", idUser);
+				SetObjectState("CLOSED", idUser);
+				// Rights are ignored on purpose. The successor is not yet INPROCESS, so the state
+				// check would reject it.
+				StepActionResult openResult = nextStep.OpenStep(idUser, idNextStepOwners, true);
+				if (openResult != StepActionResult.ACTION_OK)
+						throw new Exception("Can not Open Next Step: " + openResult.ToString());
+
+				if (!bIsTransactionOpen)
+					this.DB.CommitTransaction();
+
+				return StepActionResult.ACTION_OK;
+				
+			}
+			catch(Exception e)
+			{
+				try
+				{
+					this.DB.RollbackTransaction();
+				}
+				catch
+				{}
+				throw new Exception(e.Message, e);
+			}
+
+
+		}
+
+		/// <summary>
+		/// Sends the process back to the newest non-cancelled step built from the template
+		/// codeStepTemplateReturnTo. A fresh copy of that step is created and opened, and each step
+		/// that followed it is cancelled. Steps whose template has GENERATE = 'Y' are copied again
+		/// and chained after the new step. Everything runs in one transaction, and a rollback
+		/// undoes all of it.
+		/// </summary>
+		public StepActionResult MoveBackOnSteps(Int64 idUser, Int64 [] idBackStepOwners, string codeStepTemplateReturnTo, bool ignoreRights, RuleDescription [] rules)
+		{
+            DateTime theDate = DateTime.Now;
+			
+			try
+			{
+				if (!ignoreRights)
+				{
+					if (!this.CanStepBeActed())
+						return StepActionResult.INVALID_STEP_STATE;
+					if (!this.CanUserActStep(idUser))
+						return StepActionResult.USER_NOT_STEP_OWNER;
+				}
+
+				bool bIsTransactionOpen = this.DB.IsTransactionOpen;
+				if (!bIsTransactionOpen)
+					this.DB.BeginTransaction();
+				
+				InsertStepAction("BACK", idUser);
+				
+				//najít předchozí krok (ze šablony) a akceptovat pouze ty krkoky, které nejsou ve stavu canceled							
+				string sel = @"SELECT S.IDSTEP
+								FROM STEP S JOIN STEPTEMPLATE ST ON (S.IDSTEPTEMPLATE = ST.IDSTEPTEMPLATE) 
+								JOIN OBJECT_STATE OS ON OS.ID0 = S.IDSTEP AND @NOW BETWEEN OS.VALIDFROM AND OS.VALIDTO
+								WHERE S.IDPROCESS = (SELECT IDPROCESS FROM STEP WHERE IDSTEP = @IDCURRENTSTEP) 
+								AND ST.CODE = @STEPTEMPLATECODE 
+								ORDER BY DECODE(GetObjectStateCode(S.IDSTEP, @NOW), 'INPROCESS', 1, 'CLOSED', 2, 3), OS.VALIDFROM DESC";								
+				
+				ParameterCollection altr = new ParameterCollection(this.DB);
+				altr.AddLong("IDCURRENTSTEP", this.ID);
+				altr.AddString("STEPTEMPLATECODE", codeStepTemplateReturnTo);
+				altr.AddDateTime("NOW", DateTime.Now);
+
+				DataTable dt = new DataTable();
+				this.DB.FillDataTable(dt, sel, altr);
+				// Throws when no step of the process uses the return template. The catch below
+				// rolls back and wraps the error. Rows are ordered so an INPROCESS step is picked
+				// first, then a CLOSED one, then any other state, with the most recent state
+				// change winning within each group.
+				Int64 idTargetStep = Convert.ToInt64(dt.Rows[0]["IDSTEP"]);
+				
+				//najít krok zobrazený jako další k předchozímu kroku (ještě neučiněno nic)
+				sel = @"SELECT IDSTEPAFTER FROM STEPSEQUENCE WHERE IDSTEPBEFORE = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
+				altr = new ParameterCollection(this.DB);
+				altr.AddLong("IDSTEP", idTargetStep);
+				altr.AddDateTime("NOW", DateTime.Now);
+
+				DataTable dtBest = new DataTable();
+				this.DB.FillDataTable(dtBest, sel, altr);
+				// Only the first live successor is followed. If the target step branches to
+				// several steps, only one branch is walked and cancelled.
+				Int64 idBestNextStep = Int64.MinValue;
+				if (dtBest.Rows.Count > 0)
+					idBestNextStep = Convert.ToInt64(dtBest.Rows[0]["IDSTEPAFTER"]);
+				
+				//najít řádek určující zobrazení aktuální šablony jako "neaktivní krok"
+				sel = @"SELECT IDSTEPSEQUENCE, IDSTEPBEFORE FROM STEPSEQUENCE WHERE IDSTEPAFTER = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
+				altr = new ParameterCollection(this.DB);
+				altr.AddLong("IDSTEP", idTargetStep);
+				altr.AddDateTime("NOW", DateTime.Now);
+
+				DataTable dtAll = new DataTable();
+				this.DB.FillDataTable(dtAll, sel, altr);
+				// This is the sequence link that points into the target step. It is later ended
+				// and redirected to the new copy, so the chain before the target stays connected.
+				Int64 idAllCancelStep = Int64.MinValue;
+				Int64 idAllCancelSeq = Int64.MinValue;
+				if (dtAll.Rows.Count > 0)
+				{
+					idAllCancelStep = Convert.ToInt64(dtAll.Rows[0]["IDSTEPBEFORE"]);
+					idAllCancelSeq = Convert.ToInt64(dtAll.Rows[0]["IDSTEPSEQUENCE"]);
+				}
+
+				// Builds the code prefix from the year and month, with the month padded to width
+				// two using a space rather than a zero. For March 2024 it gives "S/2024/ 3/".
+				string codename = "S/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+				
+
+				//založit nový krok
+				wfStep step = new wfStep(this.DB, idTargetStep);
+				wfStep stepAll = new wfStep(this.mDB);
+				Int64 codeseq = GetSequenceNextVal( this.mDB, codename);
+				
+				stepAll.IdStepTemplate = step.IdStepTemplate;
+				stepAll.IdProcess = step.IdProcess;
+				stepAll.IdStepGroup = step.IdStepGroup;
+				stepAll.Name = step.Name;
+				// The counter is padded to six characters with spaces. A counter of 42 on the
+				// prefix above gives "S/2024/ 3/    42".
+				stepAll.Code = codename + codeseq.ToString().PadLeft(6, ' ');
+				stepAll.StateCode = "INSERT";		
+				
+				Int64 idNewAllStep = stepAll.Save(idUser);
+				if (idNewAllStep < 0)
+					throw stepAll.LastError;
+				
+				//akátně vše za ASAP kroky taky CANCELUJ
+				if (idAllCancelSeq != Int64.MinValue)
+				{
+					sel = "UPDATE STEPSEQUENCE SET VALIDTO = @VALIDTO WHERE IDSTEPSEQUENCE = @IDSEQ";
+					altr = new ParameterCollection(this.DB);
+					// The old link ends one second before theDate, and the new link starts at
+					// theDate. The two never overlap for a BETWEEN lookup, so the previous step
+					// always has exactly one current successor.
+					altr.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
+					altr.AddLong("IDSEQ", idAllCancelSeq);
+					this.DB.ExecuteNonQuery(sel, altr);
+
+					wfStepSequence stepSeqAll = new wfStepSequence(this.mDB);
+					stepSeqAll.IdStepBefore = idAllCancelStep;
+					stepSeqAll.IdStepAfter = idNewAllStep;			
+					stepSeqAll.ValidFrom = theDate;
+					stepSeqAll.ValidTo = wfConst.MaxDate;		
+
+					if (stepSeqAll.Save(idUser) < 0)
+						throw stepSeqAll.LastError;
+				}
+				// The original target is cancelled only after its replacement is saved and linked.
+				// The queries below still read its rules by its own id, because they do not filter
+				// on state.
+				step.SetObjectState("CANCELED", idUser);
+
+				//udělej stejný krok, jako předtím					
+				Int64 idFirstFrom = idTargetStep;
+				Int64 idFirstTo = idBestNextStep;
+				Int64 idFirstSeqCopy = idNewAllStep;				
+
+				//naplnit datatable s rulami kroku k editaci šablony zobrazení jako "další krok"
+				sel = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC, MANUALLYEDITED FROM STEPRULE WHERE ID0 = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";				
+				altr = new ParameterCollection(this.mDB);
+				altr.AddLong("IDSTEP", idTargetStep);				
+				altr.AddDateTime("NOW", DateTime.Now);
+
+				DataTable dtSRSAll = new DataTable();
+				this.mDB.FillDataTable(dtSRSAll, sel, altr);
+				
+				codename = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+
+				foreach (DataRow dr in dtSRSAll.Rows)
+				{
+					wfStepRule stepRule = new wfStepRule(this.mDB);
+					stepRule.IdStepRuleTemplate = Convert.ToInt64(dr["IDSTEPRULETEMPLATE"]);
+					stepRule.Id0 = idNewAllStep;
+					// Rule codes use the "SR/" prefix but reuse the step's sequence number. Every
+					// rule copied here therefore gets the same code.
+					stepRule.Code = codename + codeseq.ToString().PadLeft(6, ' ');
+					
+					// A replacement text from rules takes priority. An empty string from
+					// LocateRule means no override, and the stored RULEDESC is kept.
+					string r = wfUtils.LocateRule(rules, stepRule.IdStepRuleTemplate );
+					if( r != string.Empty)
+						stepRule.RuleDesc = r;
+					else
+						stepRule.RuleDesc = dr["RULEDESC"].ToString();
+					stepRule.ManuallyEdited = dr["MANUALLYEDITED"].ToString() == "Y";
+					stepRule.ValidFrom = theDate;
+					stepRule.ValidTo = wfConst.MaxDate;
+					if (stepRule.Save(idUser) < 0)
+						throw stepRule.LastError;
+				}
+
+
+				// Walks forward along the chain that followed the target step. Each pass ends the
+				// link into idFirstTo, cancels that step, and optionally regenerates it after
+				// idFirstSeqCopy. The loop stops when a step has no live, non-cancelled successor.
+				while(idFirstTo != Int64.MinValue)
+				{					
+					codename = "S/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+					sel = @"UPDATE STEPSEQUENCE SET VALIDTO = @VALIDTO WHERE IDSTEPBEFORE = @IDBEF AND IDSTEPAFTER = @IDAFT AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+					altr = new ParameterCollection(this.DB);
+					altr.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
+					altr.AddLong("IDBEF", idFirstFrom);
+					altr.AddLong("IDAFT", idFirstTo);
+					altr.AddDateTime("NOW", DateTime.Now);
+					this.DB.ExecuteNonQuery(sel, altr);
+
+					//cancel předchozí krok				
+					step = new wfStep(this.mDB, idFirstTo);
+					// The returned code is discarded.
+					step.getCodeStepTemplate();
+					step.SetObjectState("CANCELED", idUser);
+
+					//pokud se má generovat, pak
+					//založit nový krok					
+					sel = @"SELECT GENERATE FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE = @IDT";
+					altr = new ParameterCollection(this.DB);
+					altr.AddLong("IDT", step.IdStepTemplate);					
+					// Only templates flagged GENERATE = 'Y' are recreated. When a step is not
+					// regenerated, idNewFromStep stays Int64.MinValue and becomes the predecessor
+					// for the next pass.
+					bool willGenerate = this.DB.GetResult(sel, altr) == "Y";
+					Int64 idNewFromStep = Int64.MinValue;
+					if (willGenerate)
+					{
+						wfStep stepFirst = new wfStep(this.mDB);
+						codeseq = GetSequenceNextVal( this.mDB, codename);
+				
+						stepFirst.IdStepTemplate = step.IdStepTemplate;
+						// The process id comes from the current step, not from the step being
+						// copied. Both are expected to belong to the same process.
+						stepFirst.IdProcess = this.IdProcess;
+						stepFirst.IdStepGroup = step.IdStepGroup;
+						stepFirst.Name = step.Name;
+						stepFirst.Code = codename + codeseq.ToString().PadLeft(6, ' ');
+						stepFirst.StateCode = "INSERT";		
+				
+						idNewFromStep = stepFirst.Save(idUser);
+						if (idNewFromStep < 0)
+							throw stepFirst.LastError;					
+
+						wfStepSequence stepSeqCopy = new wfStepSequence(this.mDB);
+						stepSeqCopy.IdStepBefore = idFirstSeqCopy;
+						stepSeqCopy.IdStepAfter = idNewFromStep;			
+						stepSeqCopy.ValidFrom = theDate;
+						stepSeqCopy.ValidTo = wfConst.MaxDate;		
+
+						if (stepSeqCopy.Save(idUser) < 0)
+							throw stepSeqCopy.LastError;
+
+						//a naplnit jej intervaly ze zdrojového kroku
+						sel = @"SELECT CODEINTERVALTYPE, IDACTTYPE, IDSTEPINTERVALTEMPLATE, DAYS, MANUALLY FROM STEPINTERVAL WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+						altr = new ParameterCollection(this.mDB);
+						altr.AddLong("IDSTEP", idFirstTo);				
+						altr.AddDateTime("NOW", DateTime.Now);
+
+						DataTable dtSRNew = new DataTable();
+						this.mDB.FillDataTable(dtSRNew, sel, altr);
+				
+						foreach (DataRow dr in dtSRNew.Rows)
+						{
+							wfStepInterval stepInt = new wfStepInterval(this.mDB);
+							stepInt.IdStep = idNewFromStep;						
+							stepInt.IdStepIntervalTemplate = Convert.ToInt64(dr["IDSTEPINTERVALTEMPLATE"]);
+							stepInt.CodeIntervalType = dr["CODEINTERVALTYPE"].ToString();
+							stepInt.Days = Convert.ToInt16(dr["DAYS"]);
+							stepInt.Manually = dr["MANUALLY"].ToString() == "Y";
+							stepInt.IdActType = Convert.ToInt64(dr["IDACTTYPE"]);
+							stepInt.ValidFrom = theDate;
+							stepInt.ValidTo = wfConst.MaxDate;
+							if (stepInt.Save(idUser) < 0)
+								throw stepInt.LastError;
+						}
+
+						//naplnit datatable s rulami kroku k editaci šablony zobrazení jako "další krok"
+						sel = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC, MANUALLYEDITED FROM STEPRULE WHERE ID0 = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+						altr = new ParameterCollection(this.mDB);
+						altr.AddLong("IDSTEP", idFirstTo);				
+						altr.AddDateTime("NOW", DateTime.Now);
+
+						DataTable dtSRS = new DataTable();
+						this.mDB.FillDataTable(dtSRS, sel, altr);
+				
+						codename = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+
+						foreach (DataRow dr in dtSRS.Rows)
+						{
+							wfStepRule stepRule = new wfStepRule(this.mDB);
+							stepRule.IdStepRuleTemplate = Convert.ToInt64(dr["IDSTEPRULETEMPLATE"]);
+							stepRule.Id0 = idNewFromStep;
+							stepRule.Code = codename + codeseq.ToString().PadLeft(6, ' ');
+							string r = wfUtils.LocateRule(rules, stepRule.IdStepRuleTemplate );
+							if( r != string.Empty)
+								stepRule.RuleDesc = r;
+							else
+								stepRule.RuleDesc = dr["RULEDESC"].ToString();
+
+							stepRule.ManuallyEdited = dr["MANUALLYEDITED"].ToString() == "Y";
+							stepRule.ValidFrom = theDate;
+							stepRule.ValidTo = wfConst.MaxDate;
+							if (stepRule.Save(idUser) < 0)
+								throw stepRule.LastError;
+						}
+					}					
+
+					//najít krok zobrazený jako další k předchozímu kroku (než budeme kopírovat)
+					sel = @"SELECT IDSTEPAFTER FROM STEPSEQUENCE WHERE IDSTEPBEFORE = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
+					altr = new ParameterCollection(this.DB);
+					altr.AddLong("IDSTEP", idFirstTo);
+					altr.AddDateTime("NOW", DateTime.Now);
+
+					DataTable dtNext = new DataTable();
+					this.DB.FillDataTable(dtNext, sel, altr);
+					Int64 idNextNextToProcess = Int64.MinValue;
+					if (dtNext.Rows.Count > 0)
+						idNextNextToProcess = Convert.ToInt64(dtNext.Rows[0]["IDSTEPAFTER"]);
+					
+					idFirstFrom = idFirstTo;
+					idFirstTo = idNextNextToProcess;
+					idFirstSeqCopy = idNewFromStep;					
+				}
+
+				// The step that triggered the return is cancelled as well. The new copy of the
+				// target then becomes the only step in progress.
+				this.SetObjectState("CANCELED", idUser);
+				StepActionResult nextStepOperationsResult;
+				// The copy is opened with ignoreRights set to true, because its state is INSERT
+				// and would otherwise fail the INPROCESS check.
+				nextStepOperationsResult = stepAll.OpenStep(idUser, idBackStepOwners, true);
+				if(nextStepOperationsResult != StepActionResult.ACTION_OK)
+				{
+					try
+					{
+						// On failure this rolls back even when the caller opened the transaction,
+						// so the caller's earlier work is lost too.
+						this.DB.RollbackTransaction();
+					}
+					catch{}
+
+					return nextStepOperationsResult; 
+				}
+
+				if (!bIsTransactionOpen)
+					this.DB.CommitTransaction();
+
+				return StepActionResult.ACTION_OK;
+				
+			}
+			catch(Exception e)
+			{
+				try
+				{
+					this.DB.RollbackTransaction();
+				}
+				catch
+				{}
+				throw new Exception(e.Message, e);
+			}
+		
+
+			}
+
+				
+		}
+
+}
