@@ -30,7 +30,7 @@ namespace cz.belletix.workflow.workflowbase.tests
                 FROM STEP S JOIN STEPGROUP G ON (S.IDSTEPGROUP = G.IDSTEPGROUP) WHERE S.IDPROCESS = @ID ORDER BY S.IDSTEPTEMPLATE", idProcess);
             Assert.Equal(3, steps.Count);
             string[] expected = { "120 110 Podání INSERT 5 Attach the request", "121 110 Kontrola INSERT 3 Check the budget twice",
-                "122 111 Schválení INSERT  Two signatures" };
+                "122 111 Schválení INSERT 2 Two signatures" };
             for (int i = 0; i < 3; i++)
                 Assert.Equal(expected[i], string.Join(" ", steps[i]["IDSTEPTEMPLATE"], steps[i]["IDSTEPGROUPTEMPLATE"],
                     steps[i]["NAME"], steps[i]["STATECODE"], steps[i]["DAYS"], steps[i]["RULEDESC"]));
