@@ -158,7 +158,7 @@ namespace cz.belletix.workflow.workflowbase
                 }
                 else
                 {
-                    // This path never commits, so a transaction opened here stays open.
+                    if (!bIsTransactionOpen) base.DB.CommitTransaction();
                     return Convert.ToInt64(dt.Rows[0]["IDOBJECTSTATE"]);
                 }
             }
