@@ -22,6 +22,9 @@ namespace cz.belletix.workflow.workflowbase
         public wfObject(DBLib LibDb, long ID, string codeLanguage) : base(LibDb, ID)
         {
             this.mCodeLanguage = codeLanguage;
+            // The base constructor loaded the object in the default language; names and states
+            // are read again in this one.
+            Load(ID);
         }
 
         public wfObject(DBLib LibDb, string codeLanguage) : base(LibDb)
