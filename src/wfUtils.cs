@@ -304,16 +304,14 @@ namespace cz.belletix.workflow.workflowbase
       if (IDs.Length > 0)
       {
         query = "SELECT IDSTEPTEMPLATE, IDSTEPGROUPTEMPLATE, GetObjectName(IDSTEPTEMPLATE, @CODELANG, @NOW) " +
-                     "FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE IN = (@IDSTEPTEMPLATES) " +
-                     "ORDER BY DECODE(IDSTEPTEMPLATE, " + IDsTemplates + ", 99)";
+                     "FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE IN (" + IDs.TrimEnd(',', ' ') + ") " +
+                     "ORDER BY DECODE(IDSTEPTEMPLATE, " + IDsTemplates + "99)";
 
         query_params = new ParameterCollection(DB);
-        query_params.AddString("IDSTEPTEMPLATES", IDs);
         query_params.AddString("CODELANG", GetDefaultLanguage());
         query_params.AddDateTime("NOW", DateTime.Now);
 
-        DataTable Table = new DataTable();
-        DB.FillDataTable(Table, query, query_params);
+        DB.FillDataTable(DT3, query, query_params);
       }
 
       return DS;
