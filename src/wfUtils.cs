@@ -225,6 +225,8 @@ namespace cz.belletix.workflow.workflowbase
       // 42".
       rule.Code = seqName + seqVal.ToString().PadLeft(6, ' ');
       rule.RuleDesc = ruleDesc;
+      rule.ValidFrom = now;
+      rule.ValidTo = wfConst.MaxDate;
 
       if (rule.Save(idUser) < 0)
       {
