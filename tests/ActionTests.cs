@@ -160,8 +160,7 @@ namespace cz.belletix.workflow.workflowbase.tests
         {
             long[] ids = new long[owners.Rows.Count];
             for (int i = 0; i < ids.Length; i++) ids[i] = Convert.ToInt64(owners.Rows[i]["IDUSER"]);
-            Array.Sort(ids);
-            return ids;
+            return Sorted(ids);
         }
 
         [Fact]
