@@ -866,8 +866,7 @@ namespace cz.belletix.workflow.workflowbase
 					altr = new ParameterCollection(this.DB);
 					altr.AddLong("IDT", step.IdStepTemplate);					
 					// Only templates flagged GENERATE = 'Y' are recreated. When a step is not
-					// regenerated, idNewFromStep stays Int64.MinValue and becomes the predecessor
-					// for the next pass.
+					// regenerated, the last copy stays the predecessor for the next pass.
 					bool willGenerate = this.DB.GetResult(sel, altr) == "Y";
 					Int64 idNewFromStep = Int64.MinValue;
 					if (willGenerate)
@@ -966,7 +965,8 @@ namespace cz.belletix.workflow.workflowbase
 					
 					idFirstFrom = idFirstTo;
 					idFirstTo = idNextNextToProcess;
-					idFirstSeqCopy = idNewFromStep;					
+					if (idNewFromStep != Int64.MinValue)
+						idFirstSeqCopy = idNewFromStep;					
 				}
 
 				// The step that triggered the return is cancelled as well. The new copy of the

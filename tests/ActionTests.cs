@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Threading;
 using cz.belletix.db;
 using Xunit;
 
@@ -108,6 +109,27 @@ namespace cz.belletix.workflow.workflowbase.tests
             DataRowCollection copied = Db.Rows(db, @"SELECT (SELECT MAX(DAYS) FROM STEPINTERVAL WHERE IDSTEP = @ID) DAYS,
                 (SELECT MAX(RULEDESC) FROM STEPRULE WHERE ID0 = @ID) RULEDESC FROM dual", newApprove.ID);
             Assert.Equal("2 Three signatures", copied[0]["DAYS"] + " " + copied[0]["RULEDESC"]);
+        }
+
+        [Fact]
+        public void BackChainsTheCopiesPastAStepThatIsNotGenerated()
+        {
+            long idProcess = Db.StartProcess(db, 7);
+            // RemoveStep ends the sequences that were valid a second ago.
+            Thread.Sleep(1100);
+            wfUtils.RemoveStep(db, idProcess, new[] { "REVIEW" }, 7);
+            wfUtils.AddStep(db, idProcess, new[] { "ARCHIVE", "REVIEW" }, new RuleDescription[0], 7);
+            Assert.Equal(StepActionResult.ACTION_OK, wfUtils.ActStep(db, idProcess, "SUBMIT", "BACK",
+                Db.Attributes(wfActionAttributeType.IdStepOwners, new long[] { 7 },
+                    wfActionAttributeType.CodeStepTemplateReturnTo, "SUBMIT",
+                    wfActionAttributeType.RuleDescriptions, new RuleDescription[0]), 7, false));
+
+            // SUBMIT, APPROVE, ARCHIVE, REVIEW become SUBMIT, APPROVE, REVIEW: ARCHIVE is not generated.
+            wfStep submit = Step(idProcess, "SUBMIT"), approve = Step(idProcess, "APPROVE"), review = Step(idProcess, "REVIEW");
+            Assert.Equal("INPROCESS", submit.StateCode);
+            Assert.Equal(approve.ID, submit.GetNextStepId(true));
+            Assert.Equal(review.ID, approve.GetNextStepId(true));
+            Assert.Equal("CANCELED", Step(idProcess, "ARCHIVE").StateCode);
         }
 
         [Fact]
