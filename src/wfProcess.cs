@@ -691,10 +691,13 @@ WHERE IDSTEPTEMPLATE = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 
             wfProcess wfp = new wfProcess(DB, idProcess);
             long idPrevStep = GetActiveStepId(idProcess, DB);
+            // With no single INPROCESS step (none opened yet, or all closed), the walk starts from
+            // the first step.
+            if (idPrevStep == long.MinValue)
+                idPrevStep = GetFirstStepId(DB, idProcess);
             long idCurrStep = idPrevStep;
             // Walks forward from the active step until GetNextStepId returns long.MinValue, so
-            // idPrevStep ends as the last step of the chain. If there is no single INPROCESS step,
-            // the walk starts from long.MinValue.
+            // idPrevStep ends as the last step of the chain.
             while ((idCurrStep = wfStep.GetNextStepId(DB, idCurrStep, true)) != long.MinValue)
             {
                 wfStep wfs = new wfStep(DB, idCurrStep);
@@ -777,13 +780,12 @@ AND @NOW BETWEEN ST.VALIDFROM AND ST.VALIDTO AND GetObjectStateCode(S.IDSTEP, @N
         /// </summary>
         public static long GetFirstStepId(DBLib DB, long idProcess)
         {
-            // MINUS leaves the non-canceled steps that no sequence row names as IDSTEPAFTER. This
-            // ignores VALIDFROM and VALIDTO, so an expired link still counts. Only the first row
-            // is returned, and an empty result throws.
+            // MINUS leaves the non-canceled steps that no sequence row valid now names as
+            // IDSTEPAFTER. Only the first row is returned, and an empty result throws.
             string sql = @"SELECT AUX.IDSTEP FROM 
 (SELECT IDSTEP FROM STEP WHERE IDPROCESS = @IDPROCESS AND GetObjectStateCode(IDSTEP, @NOW) != 'CANCELED'
 MINUS
-SELECT S.IDSTEP FROM STEP S JOIN STEPSEQUENCE SQ ON (S.IDSTEP = SQ.IDSTEPAFTER) WHERE S.IDPROCESS = @IDPROCESS ) AUX ";
+SELECT S.IDSTEP FROM STEP S JOIN STEPSEQUENCE SQ ON (S.IDSTEP = SQ.IDSTEPAFTER) WHERE S.IDPROCESS = @IDPROCESS AND @NOW BETWEEN SQ.VALIDFROM AND SQ.VALIDTO ) AUX ";
             ParameterCollection prms = new ParameterCollection(DB);
             prms.AddLong("IDPROCESS", idProcess);
             prms.AddDateTime("NOW", DateTime.Now);

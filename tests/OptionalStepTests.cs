@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using System.Threading;
 using cz.belletix.db;
 using Xunit;
@@ -57,6 +58,20 @@ namespace cz.belletix.workflow.workflowbase.tests
             wfStep review = new wfStep(db, new wfProcess(db, idProcess).MapStep(121));
             Assert.Equal(new wfStep(db, idSubmit).IdStepGroup, review.IdStepGroup);
             Assert.Equal(review.ID, wfStep.GetNextStepId(db, idApprove, true));
+        }
+
+        [Fact]
+        public void StepsAreRemovedAndAddedBeforeAnyStepIsOpened()
+        {
+            long idProcess = wfUtils.CreateProcess(db, "APPROVAL", new RuleDescription[0], 7);
+            wfProcess process = new wfProcess(db, idProcess);
+            Thread.Sleep(1100);
+            wfUtils.RemoveStep(db, idProcess, new[] { "SUBMIT" }, 7);
+            Assert.Equal(process.MapStep(121), wfProcess.GetFirstStepId(db, idProcess));
+
+            wfUtils.AddStep(db, idProcess, new[] { "ARCHIVE" }, new RuleDescription[0], 7);
+            DataRowCollection steps = wfUtils.GetSteps(db, idProcess, false)[0].Tables[0].Rows;
+            Assert.Equal("REVIEW APPROVE ARCHIVE", string.Join(" ", Array.ConvertAll(steps.Cast<DataRow>().ToArray(), r => r["STEPTEMPLATECODE"])));
         }
 
         [Fact]
