@@ -571,153 +571,166 @@ WHERE ID0 IN (SELECT IDSTEPTEMPLATE FROM STEPTEMPLATE WHERE IDPROCESSTEMPLATE = 
             bool isOpenTrans = DB.IsTransactionOpen;
             if (!isOpenTrans)
                 DB.BeginTransaction();
-            string sql = @"SELECT ST.IDSTEPTEMPLATE FROM PROCESS P JOIN STEPTEMPLATE ST ON 
+            try
+            {
+                string sql = @"SELECT ST.IDSTEPTEMPLATE FROM PROCESS P JOIN STEPTEMPLATE ST ON 
 (P.IDPROCESSTEMPLATE = ST.IDPROCESSTEMPLATE) WHERE P.IDPROCESS = @IDPROCESS AND ST.CODE = @STEPTEMPLATECODE AND @NOW BETWEEN ST.VALIDFROM AND ST.VALIDTO";
-            ParameterCollection prms = new ParameterCollection(DB);
-            prms.AddLong("IDPROCESS", idProcess);
-            prms.AddString("STEPTEMPLATECODE", codeStepTemplate);
-            prms.AddDateTime("NOW", DateTime.Now);
-            System.Data.DataTable dt = new System.Data.DataTable();
-            DB.FillDataTable(dt, sql, prms);
+                ParameterCollection prms = new ParameterCollection(DB);
+                prms.AddLong("IDPROCESS", idProcess);
+                prms.AddString("STEPTEMPLATECODE", codeStepTemplate);
+                prms.AddDateTime("NOW", DateTime.Now);
+                System.Data.DataTable dt = new System.Data.DataTable();
+                DB.FillDataTable(dt, sql, prms);
 
-            // Takes the first valid step template with this code. If none matches, dt.Rows[0]
-            // throws.
-            wfStepTemplate it = new wfStepTemplate(DB, Convert.ToInt64(dt.Rows[0]["IDSTEPTEMPLATE"]));
+                // Takes the first valid step template with this code. If none matches, dt.Rows[0]
+                // throws.
+                wfStepTemplate it = new wfStepTemplate(DB, Convert.ToInt64(dt.Rows[0]["IDSTEPTEMPLATE"]));
 
-            sql = @"SELECT IDSTEPGROUP FROM STEPGROUP WHERE IDPROCESS = @IDPROCESS AND IDSTEPGROUPTEMPLATE = @IDSTEPGROUPTEMPLATE";
-            prms = new ParameterCollection(DB);
-            prms.AddLong("IDPROCESS", idProcess);
-            prms.AddLong("IDSTEPGROUPTEMPLATE", it.IdStepGroupTemplate);
-            dt = new System.Data.DataTable();
-            DB.FillDataTable(dt, sql, prms);
+                sql = @"SELECT IDSTEPGROUP FROM STEPGROUP WHERE IDPROCESS = @IDPROCESS AND IDSTEPGROUPTEMPLATE = @IDSTEPGROUPTEMPLATE";
+                prms = new ParameterCollection(DB);
+                prms.AddLong("IDPROCESS", idProcess);
+                prms.AddLong("IDSTEPGROUPTEMPLATE", it.IdStepGroupTemplate);
+                dt = new System.Data.DataTable();
+                DB.FillDataTable(dt, sql, prms);
 
-            long currIdStepGroup = long.MinValue;
-            DateTime dtNow = DateTime.Now;
-            // The step's group is created only when this process has no instance of it yet.
-            // Otherwise the existing group is reused.
-            if (dt.Rows.Count == 0)
-            {
-                wfStepGroupTemplate sgt = new wfStepGroupTemplate(DB, it.IdStepGroupTemplate);
-
-                string codeSeq = "SG/" + dtNow.Year + "/" + dtNow.Month.ToString().PadLeft(2, ' ') + "/";
-                long nextVal = wfObject.GetSequenceNextVal(DB, codeSeq);
-                wfStepGroup sg = new wfStepGroup(DB);
-
-                sg.IdStepGroupTemplate = it.IdStepGroupTemplate;
-                sg.Code = codeSeq + nextVal.ToString().PadLeft(6, ' ');
-                sg.Name = sgt.Name;
-                sg.IdProcess = idProcess;
-                if (sg.Save(idUser) < 0)
-                    throw sg.LastError;
-
-                currIdStepGroup = sg.ID;
-            }
-            else
-            {
-                currIdStepGroup = Convert.ToInt64(dt.Rows[0]["IDSTEPGROUP"]);
-            }
-
-            string codeSequence = "S/" + dtNow.Year + "/" + dtNow.Month.ToString().PadLeft(2, ' ') + "/";
-            long nextSequenceValue = wfObject.GetSequenceNextVal(DB, codeSequence);
-            wfStep s = new wfStep(DB);
-
-            s.IdStepTemplate = it.ID;
-            s.IdProcess = idProcess;
-            s.IdStepGroup = currIdStepGroup;
-            s.Name = it.Name;
-            s.Code = codeSequence + nextSequenceValue.ToString().PadLeft(6, ' ');
-            s.StateCode = "INSERT";
-            if (s.Save(idUser) < 0)
-                throw s.LastError;
-
-            sql = @"SELECT IDSTEPINTERVALTEMPLATE, IDACTTYPE, CODEINTERVALTYPE, DAYS FROM STEPINTERVALTEMPLATE 
-WHERE IDSTEPTEMPLATE = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-            prms = new ParameterCollection(DB);
-            prms.AddLong("IDSTEPTEMPLATE", s.IdStepTemplate);
-            prms.AddDateTime("NOW", DateTime.Now);
-            dt = new System.Data.DataTable();
-            DB.FillDataTable(dt, sql, prms);
-
-            foreach (DataRow row in dt.Rows)
-            {
-                wfStepInterval wfsi = new wfStepInterval(DB);
-
-                wfsi.IdStep = s.ID;
-                wfsi.IdStepIntervalTemplate = Convert.ToInt64(row["IDSTEPINTERVALTEMPLATE"]);
-                wfsi.CodeIntervalType = row["CODEINTERVALTYPE"].ToString();
-                wfsi.Days = Convert.ToInt16(row["DAYS"]);
-                wfsi.Manually = false;
-                wfsi.IdActType = Convert.ToInt64(row["IDACTTYPE"]);
-                wfsi.ValidFrom = dtNow;
-                wfsi.ValidTo = wfConst.MaxDate;
-
-                if (wfsi.Save(idUser) < 0)
-                    throw wfsi.LastError;
-            }
-
-            // CREATE STEP RULES
-            sql = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC FROM STEPRULETEMPLATE WHERE ID0 = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-            prms = new ParameterCollection(DB);
-            prms.AddLong("IDSTEPTEMPLATE", s.IdStepTemplate);
-            prms.AddDateTime("NOW", DateTime.Now);
-            dt = new System.Data.DataTable();
-            DB.FillDataTable(dt, sql, prms);
-
-            codeSequence = "SR/" + dtNow.Year.ToString() + "/" + dtNow.Month.ToString().PadLeft(2, ' ') + "/";
-            foreach (DataRow row in dt.Rows)
-            {
-                wfStepRule wfsr = new wfStepRule(DB);
-                long nextVal = wfObject.GetSequenceNextVal(DB, codeSequence);
-
-                wfsr.IdStepRuleTemplate = Convert.ToInt64(row["IDSTEPRULETEMPLATE"]);
-                wfsr.Id0 = s.ID;
-                wfsr.Code = codeSequence + nextVal.ToString().PadLeft(6, ' ');
-                string locResult = wfUtils.LocateRule(instanceRules, wfsr.IdStepRuleTemplate);
-                if (locResult != string.Empty)
+                long currIdStepGroup = long.MinValue;
+                DateTime dtNow = DateTime.Now;
+                // The step's group is created only when this process has no instance of it yet.
+                // Otherwise the existing group is reused.
+                if (dt.Rows.Count == 0)
                 {
-                    wfsr.RuleDesc = locResult;
+                    wfStepGroupTemplate sgt = new wfStepGroupTemplate(DB, it.IdStepGroupTemplate);
+
+                    string codeSeq = "SG/" + dtNow.Year + "/" + dtNow.Month.ToString().PadLeft(2, ' ') + "/";
+                    long nextVal = wfObject.GetSequenceNextVal(DB, codeSeq);
+                    wfStepGroup sg = new wfStepGroup(DB);
+
+                    sg.IdStepGroupTemplate = it.IdStepGroupTemplate;
+                    sg.Code = codeSeq + nextVal.ToString().PadLeft(6, ' ');
+                    sg.Name = sgt.Name;
+                    sg.IdProcess = idProcess;
+                    if (sg.Save(idUser) < 0)
+                        throw sg.LastError;
+
+                    currIdStepGroup = sg.ID;
                 }
                 else
                 {
-                    wfsr.RuleDesc = row["RULEDESC"].ToString();
+                    currIdStepGroup = Convert.ToInt64(dt.Rows[0]["IDSTEPGROUP"]);
                 }
-                wfsr.ManuallyEdited = false;
-                wfsr.ValidFrom = dtNow;
-                wfsr.ValidTo = wfConst.MaxDate;
 
-                if (wfsr.Save(idUser) < 0)
-                    throw wfsr.LastError;
+                string codeSequence = "S/" + dtNow.Year + "/" + dtNow.Month.ToString().PadLeft(2, ' ') + "/";
+                long nextSequenceValue = wfObject.GetSequenceNextVal(DB, codeSequence);
+                wfStep s = new wfStep(DB);
+
+                s.IdStepTemplate = it.ID;
+                s.IdProcess = idProcess;
+                s.IdStepGroup = currIdStepGroup;
+                s.Name = it.Name;
+                s.Code = codeSequence + nextSequenceValue.ToString().PadLeft(6, ' ');
+                s.StateCode = "INSERT";
+                if (s.Save(idUser) < 0)
+                    throw s.LastError;
+
+                sql = @"SELECT IDSTEPINTERVALTEMPLATE, IDACTTYPE, CODEINTERVALTYPE, DAYS FROM STEPINTERVALTEMPLATE 
+WHERE IDSTEPTEMPLATE = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+                prms = new ParameterCollection(DB);
+                prms.AddLong("IDSTEPTEMPLATE", s.IdStepTemplate);
+                prms.AddDateTime("NOW", DateTime.Now);
+                dt = new System.Data.DataTable();
+                DB.FillDataTable(dt, sql, prms);
+
+                foreach (DataRow row in dt.Rows)
+                {
+                    wfStepInterval wfsi = new wfStepInterval(DB);
+
+                    wfsi.IdStep = s.ID;
+                    wfsi.IdStepIntervalTemplate = Convert.ToInt64(row["IDSTEPINTERVALTEMPLATE"]);
+                    wfsi.CodeIntervalType = row["CODEINTERVALTYPE"].ToString();
+                    wfsi.Days = Convert.ToInt16(row["DAYS"]);
+                    wfsi.Manually = false;
+                    wfsi.IdActType = Convert.ToInt64(row["IDACTTYPE"]);
+                    wfsi.ValidFrom = dtNow;
+                    wfsi.ValidTo = wfConst.MaxDate;
+
+                    if (wfsi.Save(idUser) < 0)
+                        throw wfsi.LastError;
+                }
+
+                // CREATE STEP RULES
+                sql = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC FROM STEPRULETEMPLATE WHERE ID0 = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+                prms = new ParameterCollection(DB);
+                prms.AddLong("IDSTEPTEMPLATE", s.IdStepTemplate);
+                prms.AddDateTime("NOW", DateTime.Now);
+                dt = new System.Data.DataTable();
+                DB.FillDataTable(dt, sql, prms);
+
+                codeSequence = "SR/" + dtNow.Year.ToString() + "/" + dtNow.Month.ToString().PadLeft(2, ' ') + "/";
+                foreach (DataRow row in dt.Rows)
+                {
+                    wfStepRule wfsr = new wfStepRule(DB);
+                    long nextVal = wfObject.GetSequenceNextVal(DB, codeSequence);
+
+                    wfsr.IdStepRuleTemplate = Convert.ToInt64(row["IDSTEPRULETEMPLATE"]);
+                    wfsr.Id0 = s.ID;
+                    wfsr.Code = codeSequence + nextVal.ToString().PadLeft(6, ' ');
+                    string locResult = wfUtils.LocateRule(instanceRules, wfsr.IdStepRuleTemplate);
+                    if (locResult != string.Empty)
+                    {
+                        wfsr.RuleDesc = locResult;
+                    }
+                    else
+                    {
+                        wfsr.RuleDesc = row["RULEDESC"].ToString();
+                    }
+                    wfsr.ManuallyEdited = false;
+                    wfsr.ValidFrom = dtNow;
+                    wfsr.ValidTo = wfConst.MaxDate;
+
+                    if (wfsr.Save(idUser) < 0)
+                        throw wfsr.LastError;
+                }
+
+                wfProcess wfp = new wfProcess(DB, idProcess);
+                long idPrevStep = GetActiveStepId(idProcess, DB);
+                // With no single INPROCESS step (none opened yet, or all closed), the walk starts from
+                // the first step.
+                if (idPrevStep == long.MinValue)
+                    idPrevStep = GetFirstStepId(DB, idProcess);
+                long idCurrStep = idPrevStep;
+                // Walks forward from the active step until GetNextStepId returns long.MinValue, so
+                // idPrevStep ends as the last step of the chain.
+                while ((idCurrStep = wfStep.GetNextStepId(DB, idCurrStep, true)) != long.MinValue)
+                {
+                    wfStep wfs = new wfStep(DB, idCurrStep);
+                    idPrevStep = idCurrStep;
+                }
+
+                // The new step is linked after the last step in the chain. It is appended at the end,
+                // never inserted between existing steps.
+                wfStepSequence sseq = new wfStepSequence(DB);
+                sseq.IdStepBefore = idPrevStep;
+                sseq.IdStepAfter = s.ID;
+                sseq.ValidFrom = dtNow;
+                sseq.ValidTo = wfConst.MaxDate;
+
+                if (sseq.Save(idUser) < 0)
+                    throw sseq.LastError;
+
+                if (!isOpenTrans)
+                    DB.CommitTransaction();
+                return s.ID;
             }
-
-            wfProcess wfp = new wfProcess(DB, idProcess);
-            long idPrevStep = GetActiveStepId(idProcess, DB);
-            // With no single INPROCESS step (none opened yet, or all closed), the walk starts from
-            // the first step.
-            if (idPrevStep == long.MinValue)
-                idPrevStep = GetFirstStepId(DB, idProcess);
-            long idCurrStep = idPrevStep;
-            // Walks forward from the active step until GetNextStepId returns long.MinValue, so
-            // idPrevStep ends as the last step of the chain.
-            while ((idCurrStep = wfStep.GetNextStepId(DB, idCurrStep, true)) != long.MinValue)
+            catch
             {
-                wfStep wfs = new wfStep(DB, idCurrStep);
-                idPrevStep = idCurrStep;
+                // A transaction opened here is rolled back here; the caller's is left to the caller.
+                if (!isOpenTrans)
+                {
+                    try { DB.RollbackTransaction(); }
+                    catch { }
+                }
+                throw;
             }
-
-            // The new step is linked after the last step in the chain. It is appended at the end,
-            // never inserted between existing steps.
-            wfStepSequence sseq = new wfStepSequence(DB);
-            sseq.IdStepBefore = idPrevStep;
-            sseq.IdStepAfter = s.ID;
-            sseq.ValidFrom = dtNow;
-            sseq.ValidTo = wfConst.MaxDate;
-
-            if (sseq.Save(idUser) < 0)
-                throw sseq.LastError;
-
-            if (!isOpenTrans)
-                DB.CommitTransaction();
-            return s.ID;
         }
 
         /// <summary>
@@ -728,52 +741,65 @@ WHERE IDSTEPTEMPLATE = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
             bool isOpenTrans = DB.IsTransactionOpen;
             if (!isOpenTrans)
                 DB.BeginTransaction();
-            // Only a step still in state INSERT is canceled. The first matching row is used, and
-            // the lookup fails if no such step exists.
-            string sql = @"SELECT S.IDSTEP FROM PROCESS P 
+            try
+            {
+                // Only a step still in state INSERT is canceled. The first matching row is used, and
+                // the lookup fails if no such step exists.
+                string sql = @"SELECT S.IDSTEP FROM PROCESS P 
 JOIN STEPTEMPLATE ST ON (P.IDPROCESSTEMPLATE = ST.IDPROCESSTEMPLATE) 
 JOIN STEP S ON (P.IDPROCESS = S.IDPROCESS AND ST.IDSTEPTEMPLATE = S.IDSTEPTEMPLATE)
 WHERE P.IDPROCESS = @IDPROCESS AND ST.CODE = @STEPTEMPLATECODE 
 AND @NOW BETWEEN ST.VALIDFROM AND ST.VALIDTO AND GetObjectStateCode(S.IDSTEP, @NOW) = @STATECODE";
-            ParameterCollection prms = new ParameterCollection(DB);
-            prms.AddLong("IDPROCESS", idProcess);
-            prms.AddString("STEPTEMPLATECODE", codeStepTemplate);
-            prms.AddString("STATECODE", "INSERT");
-            prms.AddDateTime("NOW", DateTime.Now);
-            System.Data.DataTable dt = new System.Data.DataTable();
-            DB.FillDataTable(dt, sql, prms);
+                ParameterCollection prms = new ParameterCollection(DB);
+                prms.AddLong("IDPROCESS", idProcess);
+                prms.AddString("STEPTEMPLATECODE", codeStepTemplate);
+                prms.AddString("STATECODE", "INSERT");
+                prms.AddDateTime("NOW", DateTime.Now);
+                System.Data.DataTable dt = new System.Data.DataTable();
+                DB.FillDataTable(dt, sql, prms);
 
-            wfStep ws = new wfStep(DB, Convert.ToInt64(dt.Rows[0]["IDSTEP"]));
-            long idPrevStep = ws.GetPreviousStepId(true);
-            long idNextStep = ws.GetNextStepId(true);
-            // The neighbours are read before the step is canceled, while its sequence rows are
-            // still valid.
-            ws.SetObjectState("CANCELED", idUser);
+                wfStep ws = new wfStep(DB, Convert.ToInt64(dt.Rows[0]["IDSTEP"]));
+                long idPrevStep = ws.GetPreviousStepId(true);
+                long idNextStep = ws.GetNextStepId(true);
+                // The neighbours are read before the step is canceled, while its sequence rows are
+                // still valid.
+                ws.SetObjectState("CANCELED", idUser);
 
-            sql = @"UPDATE STEPSEQUENCE SET VALIDTO = @NOW WHERE (IDSTEPBEFORE = @ID OR IDSTEPAFTER = @ID) AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-            prms = new ParameterCollection(DB);
-            prms.AddLong("ID", ws.ID);
-            // VALIDTO is set one second in the past, so the closed sequences fall outside every
-            // "@NOW BETWEEN VALIDFROM AND VALIDTO" filter from now on.
-            prms.AddDateTime("NOW", DateTime.Now.AddSeconds(-1));
-            DB.ExecuteNonQuery(sql, prms);
+                sql = @"UPDATE STEPSEQUENCE SET VALIDTO = @NOW WHERE (IDSTEPBEFORE = @ID OR IDSTEPAFTER = @ID) AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+                prms = new ParameterCollection(DB);
+                prms.AddLong("ID", ws.ID);
+                // VALIDTO is set one second in the past, so the closed sequences fall outside every
+                // "@NOW BETWEEN VALIDFROM AND VALIDTO" filter from now on.
+                prms.AddDateTime("NOW", DateTime.Now.AddSeconds(-1));
+                DB.ExecuteNonQuery(sql, prms);
 
-            // The gap is bridged only when the removed step had both a predecessor and a
-            // successor. Removing the first or last step leaves the chain shorter, with no new
-            // link.
-            if (idPrevStep > 0 && idNextStep > 0)
-            {
-                wfStepSequence sseq = new wfStepSequence(DB);
-                sseq.IdStepBefore = idPrevStep;
-                sseq.IdStepAfter = idNextStep;
-                sseq.ValidFrom = DateTime.Now;
-                sseq.ValidTo = wfConst.MaxDate;
+                // The gap is bridged only when the removed step had both a predecessor and a
+                // successor. Removing the first or last step leaves the chain shorter, with no new
+                // link.
+                if (idPrevStep > 0 && idNextStep > 0)
+                {
+                    wfStepSequence sseq = new wfStepSequence(DB);
+                    sseq.IdStepBefore = idPrevStep;
+                    sseq.IdStepAfter = idNextStep;
+                    sseq.ValidFrom = DateTime.Now;
+                    sseq.ValidTo = wfConst.MaxDate;
 
-                if (sseq.Save(idUser) < 0)
-                    throw sseq.LastError;
+                    if (sseq.Save(idUser) < 0)
+                        throw sseq.LastError;
+                }
+                if (!isOpenTrans)
+                    DB.CommitTransaction();
             }
-            if (!isOpenTrans)
-                DB.CommitTransaction();
+            catch
+            {
+                // A transaction opened here is rolled back here; the caller's is left to the caller.
+                if (!isOpenTrans)
+                {
+                    try { DB.RollbackTransaction(); }
+                    catch { }
+                }
+                throw;
+            }
         }
         /// <summary>
         /// gets id of first step in the process

@@ -75,6 +75,16 @@ namespace cz.belletix.workflow.workflowbase.tests
         }
 
         [Fact]
+        public void AStepThatCannotBeAddedOrRemovedLeavesNoTransactionOpen()
+        {
+            long idProcess = Db.StartProcess(db, 7);
+            Assert.ThrowsAny<Exception>(() => wfProcess.AddStepToProcess(db, idProcess, "NOSUCH", new RuleDescription[0], 7));
+            Assert.False(db.IsTransactionOpen);
+            Assert.ThrowsAny<Exception>(() => wfProcess.RemoveStep(db, idProcess, "ARCHIVE", 7));
+            Assert.False(db.IsTransactionOpen);
+        }
+
+        [Fact]
         public void AnAddedRuleIsDescribedWithTheStepsRules()
         {
             long idProcess = Db.StartProcess(db, 7);
