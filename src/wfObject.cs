@@ -188,44 +188,55 @@ namespace cz.belletix.workflow.workflowbase
             bool bIsTransactionOpen = db.IsTransactionOpen;
             if (!bIsTransactionOpen) db.BeginTransaction();
 
-            // FOR UPDATE locks the code's row until commit, so concurrent callers can't read the
-            // same value. With CurrentValue 41 the caller gets 42 and the row becomes 42.
-            string sql = "SELECT (CurrentValue + 1) CurrVal FROM SequenceCode WHERE Code = @CODE FOR UPDATE";
-
-            ParameterCollection dbPars = new ParameterCollection(db);
-            dbPars.AddString("CODE", code);
-
-            DataTable dt = new DataTable();
-            db.FillDataTable(dt, sql, dbPars);
-
-            if (dt.Rows.Count > 0)
+            try
             {
-                sql = "UPDATE SequenceCode SET CurrentValue = CurrentValue + 1 WHERE Code = @CODE";
+                // FOR UPDATE locks the code's row until commit, so concurrent callers can't read the
+                // same value. With CurrentValue 41 the caller gets 42 and the row becomes 42.
+                string sql = "SELECT (CurrentValue + 1) CurrVal FROM SequenceCode WHERE Code = @CODE FOR UPDATE";
 
-                dbPars = new ParameterCollection(db);
+                ParameterCollection dbPars = new ParameterCollection(db);
                 dbPars.AddString("CODE", code);
 
-                db.ExecuteNonQuery(sql, dbPars);
-                nextVal = Convert.ToInt64(dt.Rows[0]["CurrVal"]);
+                DataTable dt = new DataTable();
+                db.FillDataTable(dt, sql, dbPars);
+
+                if (dt.Rows.Count > 0)
+                {
+                    sql = "UPDATE SequenceCode SET CurrentValue = CurrentValue + 1 WHERE Code = @CODE";
+
+                    dbPars = new ParameterCollection(db);
+                    dbPars.AddString("CODE", code);
+
+                    db.ExecuteNonQuery(sql, dbPars);
+                    nextVal = Convert.ToInt64(dt.Rows[0]["CurrVal"]);
+                }
+                else
+                {
+                    // The first request for an unknown code creates its row starting at 1. Two first
+                    // callers at the same time both miss the row, because no row exists yet to lock.
+                    sql = "INSERT INTO SequenceCode (Code, CurrentValue) VALUES (@CODE, @VAL)";
+
+                    dbPars = new ParameterCollection(db);
+                    dbPars.AddString("CODE", code);
+                    dbPars.AddLong("VAL", 1);
+
+                    db.ExecuteNonQuery(sql, dbPars);
+                    nextVal = 1;
+                }
+
+                if (!bIsTransactionOpen) db.CommitTransaction();
+                return nextVal;
             }
-            else
+            catch
             {
-                // The first request for an unknown code creates its row starting at 1. Two first
-                // callers at the same time both miss the row, because no row exists yet to lock.
-                sql = "INSERT INTO SequenceCode (Code, CurrentValue) VALUES (@CODE, @VAL)";
-
-                dbPars = new ParameterCollection(db);
-                dbPars.AddString("CODE", code);
-                dbPars.AddLong("VAL", 1);
-
-                db.ExecuteNonQuery(sql, dbPars);
-                nextVal = 1;
+                // A transaction opened here is rolled back here; the caller's is left to the caller.
+                if (!bIsTransactionOpen)
+                {
+                    try { db.RollbackTransaction(); }
+                    catch { }
+                }
+                throw;
             }
-
-            // Nothing here catches errors, so on failure a transaction opened by this method is
-            // left for the caller.
-            if (!bIsTransactionOpen) db.CommitTransaction();
-            return nextVal;
         }
         /// <summary>
         /// Gets name of template

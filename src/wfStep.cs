@@ -302,36 +302,49 @@ namespace cz.belletix.workflow.workflowbase
             if (!bIsTransactionOpen)
                 this.DB.BeginTransaction();
 			
-			sqlUpd = @"SELECT IDSTEPOWNER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-			ParameterCollection altr = new ParameterCollection(this.DB);
-			altr.AddLong("IDSTEP", this.ID);
-			altr.AddLong("IDUSER", idUserOwner);		
-			altr.AddDateTime("NOW", DateTime.Now);		
-			
-			DataTable dtf = new DataTable();
-			this.DB.FillDataTable(dtf, sqlUpd, altr);
-			
-			if (dtf.Rows.Count != 0)
+			try
 			{
+				sqlUpd = @"SELECT IDSTEPOWNER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+				ParameterCollection altr = new ParameterCollection(this.DB);
+				altr.AddLong("IDSTEP", this.ID);
+				altr.AddLong("IDUSER", idUserOwner);		
+				altr.AddDateTime("NOW", DateTime.Now);		
+			
+				DataTable dtf = new DataTable();
+				this.DB.FillDataTable(dtf, sqlUpd, altr);
+			
+				if (dtf.Rows.Count != 0)
+				{
+					if (!bIsTransactionOpen)
+						this.DB.CommitTransaction();
+					return Convert.ToInt64(dtf.Rows[0]["IDSTEPOWNER"]);
+				}
+			
+				Int64 idStepOwner = 0;
+				altr = new ParameterCollection(this.DB);
+				altr.AddLong("IDSTEP", this.ID);
+				altr.AddLong("IDUSER", idUserOwner);
+				altr.AddDateTime("VALIDFROM", DateTime.Now);
+				altr.AddDateTime("VALIDTO", wfConst.MaxDate);
+
+				// An id of 0 makes InsertOrUpdateRecord insert a new row.
+				idStepOwner = this.DB.InsertOrUpdateRecord( "StepOwner", "stepowner", "IdStepOwner", idStepOwner, altr);
+            
 				if (!bIsTransactionOpen)
 					this.DB.CommitTransaction();
-				return Convert.ToInt64(dtf.Rows[0]["IDSTEPOWNER"]);
+
+				return idStepOwner;
 			}
-			
-			Int64 idStepOwner = 0;
-			altr = new ParameterCollection(this.DB);
-			altr.AddLong("IDSTEP", this.ID);
-			altr.AddLong("IDUSER", idUserOwner);
-			altr.AddDateTime("VALIDFROM", DateTime.Now);
-			altr.AddDateTime("VALIDTO", wfConst.MaxDate);
-
-			// An id of 0 makes InsertOrUpdateRecord insert a new row.
-			idStepOwner = this.DB.InsertOrUpdateRecord( "StepOwner", "stepowner", "IdStepOwner", idStepOwner, altr);
-            
-            if (!bIsTransactionOpen)
-                this.DB.CommitTransaction();
-
-			return idStepOwner;
+			catch
+			{
+				// A transaction opened here is rolled back here; the caller's is left to the caller.
+				if (!bIsTransactionOpen)
+				{
+					try { this.DB.RollbackTransaction(); }
+					catch { }
+				}
+				throw;
+			}
         }
 
         /// <summary>
@@ -344,21 +357,34 @@ namespace cz.belletix.workflow.workflowbase
             if (!bIsTransactionOpen)
                 this.DB.BeginTransaction();
 
-            string sqlUpd = @"UPDATE STEPOWNER SET VALIDTO = @VALIDTO WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDUSER <> @IDUSER";            
-            ParameterCollection altr = new ParameterCollection(this.DB);
+            try
+            {
+                string sqlUpd = @"UPDATE STEPOWNER SET VALIDTO = @VALIDTO WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDUSER <> @IDUSER";            
+                ParameterCollection altr = new ParameterCollection(this.DB);
 
-            altr.AddLong("IDSTEP", this.ID);
-            altr.AddLong("IDUSER", idUserOwner);
-            altr.AddDateTime("VALIDTO", DateTime.Now.AddSeconds(-1));
-            altr.AddDateTime("NOW", DateTime.Now);
-            this.DB.ExecuteNonQuery(sqlUpd, altr);
+                altr.AddLong("IDSTEP", this.ID);
+                altr.AddLong("IDUSER", idUserOwner);
+                altr.AddDateTime("VALIDTO", DateTime.Now.AddSeconds(-1));
+                altr.AddDateTime("NOW", DateTime.Now);
+                this.DB.ExecuteNonQuery(sqlUpd, altr);
 
-            Int64 idStepOwner = AddStepOwner(idUserOwner, idUser);
+                Int64 idStepOwner = AddStepOwner(idUserOwner, idUser);
 
-            if (!bIsTransactionOpen)
-                this.DB.CommitTransaction();
+                if (!bIsTransactionOpen)
+                    this.DB.CommitTransaction();
 
-            return idStepOwner;
+                return idStepOwner;
+            }
+            catch
+            {
+                // A transaction opened here is rolled back here; the caller's is left to the caller.
+                if (!bIsTransactionOpen)
+                {
+                    try { this.DB.RollbackTransaction(); }
+                    catch { }
+                }
+                throw;
+            }
 
         }
 

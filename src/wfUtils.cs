@@ -330,18 +330,29 @@ namespace cz.belletix.workflow.workflowbase
         DB.BeginTransaction();
       }
 
-      for (int i = 0; i < CodeStepTemplate.Length; i++)
+      try
       {
-        // All templates are added inside one transaction and the same rule descriptions are passed
-        // for every template.
-        wfProcess.AddStepToProcess(DB, idProcess, CodeStepTemplate[i], ruleDescriptions, idUser);
-      }
+        for (int i = 0; i < CodeStepTemplate.Length; i++)
+        {
+          // All templates are added inside one transaction and the same rule descriptions are passed
+          // for every template.
+          wfProcess.AddStepToProcess(DB, idProcess, CodeStepTemplate[i], ruleDescriptions, idUser);
+        }
 
-      if (!wasTransactionStarted)
+        if (!wasTransactionStarted)
+        {
+          DB.CommitTransaction();
+        }
+      }
+      catch
       {
-        // There is no rollback in this method; an exception from a step propagates with the
-        // transaction left open.
-        DB.CommitTransaction();
+        // A transaction opened here is rolled back here; the caller's is left to the caller.
+        if (!wasTransactionStarted)
+        {
+          try { DB.RollbackTransaction(); }
+          catch { }
+        }
+        throw;
       }
     }
 
@@ -354,15 +365,28 @@ namespace cz.belletix.workflow.workflowbase
         DB.BeginTransaction();
       }
 
-      for (int i = 0; i < CodeStepTemplate.Length; i++)
+      try
       {
-        // Steps are removed in array order inside the same transaction.
-        wfProcess.RemoveStep(DB, idProcess, CodeStepTemplate[i], idUser);
-      }
+        for (int i = 0; i < CodeStepTemplate.Length; i++)
+        {
+          // Steps are removed in array order inside the same transaction.
+          wfProcess.RemoveStep(DB, idProcess, CodeStepTemplate[i], idUser);
+        }
 
-      if (!wasTransactionStarted)
+        if (!wasTransactionStarted)
+        {
+          DB.CommitTransaction();
+        }
+      }
+      catch
       {
-        DB.CommitTransaction();
+        // A transaction opened here is rolled back here; the caller's is left to the caller.
+        if (!wasTransactionStarted)
+        {
+          try { DB.RollbackTransaction(); }
+          catch { }
+        }
+        throw;
       }
     }
 
@@ -375,37 +399,50 @@ namespace cz.belletix.workflow.workflowbase
         DB.BeginTransaction();
       }
 
-      string query = "SELECT IDPROCESSTEMPLATE FROM PROCESSTEMPLATE WHERE CODE = @CODE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+      try
+      {
+        string query = "SELECT IDPROCESSTEMPLATE FROM PROCESSTEMPLATE WHERE CODE = @CODE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 
-      ParameterCollection query_params = new ParameterCollection(DB);
-      query_params.AddString("CODE", codeProcessTemplate);
-      query_params.AddDateTime("NOW", DateTime.Now);
+        ParameterCollection query_params = new ParameterCollection(DB);
+        query_params.AddString("CODE", codeProcessTemplate);
+        query_params.AddDateTime("NOW", DateTime.Now);
 
-      DataTable processTemplate = new DataTable();
-      DB.FillDataTable(processTemplate, query, query_params);
+        DataTable processTemplate = new DataTable();
+        DB.FillDataTable(processTemplate, query, query_params);
       
-      wfProcess process = new wfProcess(DB);
-      // Rows[0] assumes the code matches a template valid now; an unknown code throws when
-      // indexing an empty table.
-      process.IdProcessTemplate = Convert.ToInt64(processTemplate.Rows[0]["IDPROCESSTEMPLATE"]);
-      process.instanceRules = ruleInstances;
-      process.IdAuthor = idUser;
-      // A new process is saved in INSERT state; Save returning a negative value is turned into its
-      // LastError exception.
-      process.StateCode = "INSERT";
+        wfProcess process = new wfProcess(DB);
+        // Rows[0] assumes the code matches a template valid now; an unknown code throws when
+        // indexing an empty table.
+        process.IdProcessTemplate = Convert.ToInt64(processTemplate.Rows[0]["IDPROCESSTEMPLATE"]);
+        process.instanceRules = ruleInstances;
+        process.IdAuthor = idUser;
+        // A new process is saved in INSERT state; Save returning a negative value is turned into its
+        // LastError exception.
+        process.StateCode = "INSERT";
 
-      if (process.Save(idUser) < 0)
-      {
-        throw process.LastError;
+        if (process.Save(idUser) < 0)
+        {
+          throw process.LastError;
+        }
+
+        if (!wasTransactionStarted)
+        {
+          DB.CommitTransaction();
+        }
+
+        // The ID is read after Save, which assigns it.
+        return process.ID;
       }
-
-      if (!wasTransactionStarted)
+      catch
       {
-        DB.CommitTransaction();
+        // A transaction opened here is rolled back here; the caller's is left to the caller.
+        if (!wasTransactionStarted)
+        {
+          try { DB.RollbackTransaction(); }
+          catch { }
+        }
+        throw;
       }
-
-      // The ID is read after Save, which assigns it.
-      return process.ID;
     }
 
     public static DataSet GetProcesTemplateRules(DBLib DB, string codeProcessTemplate)
@@ -467,59 +504,72 @@ namespace cz.belletix.workflow.workflowbase
         DB.BeginTransaction();
       }
 
-      // Only a step of the given template that is currently INPROCESS can be acted on; with none,
-      // Rows[0] throws.
-      string query = "SELECT S.IDSTEP FROM STEP S JOIN STEPTEMPLATE ST ON (S.IDSTEPTEMPLATE = ST.IDSTEPTEMPLATE) WHERE S.IDPROCESS = @IDPROCESS AND ST.CODE = @CODE AND GetObjectStateCode(S.IDSTEP, @NOW) = @STATECODE";     
+      try
+      {
+        // Only a step of the given template that is currently INPROCESS can be acted on; with none,
+        // Rows[0] throws.
+        string query = "SELECT S.IDSTEP FROM STEP S JOIN STEPTEMPLATE ST ON (S.IDSTEPTEMPLATE = ST.IDSTEPTEMPLATE) WHERE S.IDPROCESS = @IDPROCESS AND ST.CODE = @CODE AND GetObjectStateCode(S.IDSTEP, @NOW) = @STATECODE";     
 
-      ParameterCollection query_params = new ParameterCollection(DB);
-      query_params.AddLong("IDPROCESS", idProcess);
-      query_params.AddString("CODE", codeStepTemplate);
-      query_params.AddString("STATECODE", "INPROCESS");
-      query_params.AddDateTime("NOW", DateTime.Now);
+        ParameterCollection query_params = new ParameterCollection(DB);
+        query_params.AddLong("IDPROCESS", idProcess);
+        query_params.AddString("CODE", codeStepTemplate);
+        query_params.AddString("STATECODE", "INPROCESS");
+        query_params.AddDateTime("NOW", DateTime.Now);
 
-      DataTable step = new DataTable();
-      DB.FillDataTable(step, query, query_params);
+        DataTable step = new DataTable();
+        DB.FillDataTable(step, query, query_params);
       
-      StepActionResult res;
+        StepActionResult res;
 
-      wfStep ws = new wfStep(DB, Convert.ToInt64(step.Rows[0]["IDSTEP"]));
+        wfStep ws = new wfStep(DB, Convert.ToInt64(step.Rows[0]["IDSTEP"]));
 
-      // Action codes are matched case-sensitively; any other code returns UNKNOWN_ACTION without
-      // touching the step, but the transaction is still committed.
-      switch (codeActType)
-      {
-        case "OPEN":
-          // actionAttributes is keyed by wfActionAttributeType; a missing key casts to null and is
-          // passed on as is.
-          res = ws.OpenStep(idUser, (long[])actionAttributes[wfActionAttributeType.IdStepOwners], ignoreRights);
-          break;
-        case "CLOSE":
-          // CLOSE and BACK always make the acting user the step owner before acting; NEXT does so
-          // only when setOwner is true.
-          ws.SetStepOwner(idUser, idUser);
-          res = ws.CloseStep(idUser, ignoreRights);
-          break;
-        case "NEXT":
-          if (setOwner) ws.SetStepOwner(idUser, idUser);
-          res = ws.MoveOnNextStep(idUser, (long[])actionAttributes[wfActionAttributeType.IdStepOwners], ignoreRights);
-          break;          
-        case "BACK":
-          ws.SetStepOwner(idUser, idUser);
-          res = ws.MoveBackOnSteps(idUser, (long[])actionAttributes[wfActionAttributeType.IdStepOwners],
-            (string)actionAttributes[wfActionAttributeType.CodeStepTemplateReturnTo], ignoreRights,
-            (RuleDescription[])actionAttributes[wfActionAttributeType.RuleDescriptions]);          
-          break;
-        default:
-          res = StepActionResult.UNKNOWN_ACTION;
-          break;
+        // Action codes are matched case-sensitively; any other code returns UNKNOWN_ACTION without
+        // touching the step, but the transaction is still committed.
+        switch (codeActType)
+        {
+          case "OPEN":
+            // actionAttributes is keyed by wfActionAttributeType; a missing key casts to null and is
+            // passed on as is.
+            res = ws.OpenStep(idUser, (long[])actionAttributes[wfActionAttributeType.IdStepOwners], ignoreRights);
+            break;
+          case "CLOSE":
+            // CLOSE and BACK always make the acting user the step owner before acting; NEXT does so
+            // only when setOwner is true.
+            ws.SetStepOwner(idUser, idUser);
+            res = ws.CloseStep(idUser, ignoreRights);
+            break;
+          case "NEXT":
+            if (setOwner) ws.SetStepOwner(idUser, idUser);
+            res = ws.MoveOnNextStep(idUser, (long[])actionAttributes[wfActionAttributeType.IdStepOwners], ignoreRights);
+            break;          
+          case "BACK":
+            ws.SetStepOwner(idUser, idUser);
+            res = ws.MoveBackOnSteps(idUser, (long[])actionAttributes[wfActionAttributeType.IdStepOwners],
+              (string)actionAttributes[wfActionAttributeType.CodeStepTemplateReturnTo], ignoreRights,
+              (RuleDescription[])actionAttributes[wfActionAttributeType.RuleDescriptions]);          
+            break;
+          default:
+            res = StepActionResult.UNKNOWN_ACTION;
+            break;
+        }
+
+        if (!wasTransactionStarted)
+        {
+          DB.CommitTransaction();
+        }
+
+        return res;
       }
-
-      if (!wasTransactionStarted)
+      catch
       {
-        DB.CommitTransaction();
+        // A transaction opened here is rolled back here; the caller's is left to the caller.
+        if (!wasTransactionStarted)
+        {
+          try { DB.RollbackTransaction(); }
+          catch { }
+        }
+        throw;
       }
-
-      return res;
     }
 
     /// <summary>
