@@ -156,6 +156,7 @@ namespace cz.belletix.workflow.workflowbase
 			dbPars.AddString("NAME", this.Name);
 			dbPars.AddString("SHORTNAME", this.ShortName);
 			
+			long idBeforeSave = mID;
 			try
 			{
 				// Writes the row back into DR so the in-memory row carries the key assigned on
@@ -179,6 +180,8 @@ namespace cz.belletix.workflow.workflowbase
 				try {base.DB.RollbackTransaction();} 
 				catch {}
 				
+				// The rollback undid an insert too, so the next save inserts again.
+				mID = idBeforeSave;
 				mLastError = ex;
 				// Errors come back as negative codes, not exceptions: the code carried by the
 				// exception, or -1001 for anything else.

@@ -278,6 +278,7 @@ namespace cz.belletix.workflow.workflowbase
                 if (!isOpenTrans)
                     DB.BeginTransaction();
 
+                long idBeforeSave = mID;
                 try
                 {
                     // The process and its whole structure are generated only for a new object or a
@@ -307,6 +308,10 @@ namespace cz.belletix.workflow.workflowbase
                     catch
                     {
                     }
+                    // The rollback undid a creation too, so the next save creates the process again,
+                    // with its groups and steps read afresh.
+                    mID = idBeforeSave;
+                    mStepGroups = mSteps = mStepSequences = null;
                     mLastError = ex;
                     // A jmsException supplies its own negative return ID. Any other exception
                     // returns -1001.

@@ -171,6 +171,7 @@ namespace cz.belletix.workflow.workflowbase
 			altr.AddLong("IDSTEPGROUP", this.IdStepGroup);
 			altr.AddString("CODE", this.Code);
 			
+			Int64 idBeforeSave = this.mID;
 			try
 			{
 				this.DR.IDSTEP = this.mDB.InsertOrUpdateRecord( this.Entity, "step", "IDSTEP", this.mID, altr);
@@ -201,6 +202,8 @@ namespace cz.belletix.workflow.workflowbase
                     //swallow this exception - it happens when a user is not allowed to insert a new Workflow record
                     //but I need to keep the error of the Step insert (there can be trigger failures, for instance)
                 }
+                // The rollback undid an insert too, so the next save inserts again.
+                this.mID = idBeforeSave;
                 this.mLastError = ex;
                 // A jmsException carries its own negative code. Any other exception maps to -1001.
                 return ex is jmsException ? ((jmsException)ex).RetId : -1001;

@@ -178,6 +178,7 @@ namespace cz.belletix.workflow.workflowbase
             // saved.
             p.AddDateTime("ACTIONDATE", DateTime.Now);
             /*******************************/
+            Int64 idBeforeSave = mID;
             try
             {
                 DR.IDSTEPACTION = mDB.InsertOrUpdateRecord(Entity, "stepaction", "IDSTEPACTION", mID, p);
@@ -196,6 +197,8 @@ namespace cz.belletix.workflow.workflowbase
                 // swallowed so the original error is reported.
                 try { DB.RollbackTransaction(); }
                 catch { }
+                // The rollback undid an insert too, so the next save inserts again.
+                mID = idBeforeSave;
                 mLastError = e;
                 // Negative result codes signal failure; -1001 covers any exception that carries no
                 // code of its own.

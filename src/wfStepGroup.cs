@@ -141,6 +141,7 @@ namespace cz.belletix.workflow.workflowbase
             p.AddString("CODE", Code);
             p.AddLong("IDPROCESS", IdProcess);
             /*******************************/
+            Int64 idBeforeSave = mID;
             try
             {
                 // The name is not among the parameters; it is stored separately once the id is
@@ -162,6 +163,8 @@ namespace cz.belletix.workflow.workflowbase
                 // so the original error is reported.
                 try { DB.RollbackTransaction(); }
                 catch { }
+                // The rollback undid an insert too, so the next save inserts again.
+                mID = idBeforeSave;
                 mLastError = e;
                 // -1001 stands for any failure without a jmsException code.
                 return (e is jmsException) ? ((jmsException)e).RetId : -1001;

@@ -127,6 +127,7 @@ namespace cz.belletix.workflow.workflowbase
             // insert.
             p.AddString("CODE", Code);
             /*******************************/
+            Int64 idBeforeSave = mID;
             try
             {
                 DR.IDSTEPGROUPTEMPLATE = mDB.InsertOrUpdateRecord(Entity, "stepgrouptemplate", "IDSTEPGROUPTEMPLATE", mID, p);
@@ -145,6 +146,8 @@ namespace cz.belletix.workflow.workflowbase
                 // ignored.
                 try { DB.RollbackTransaction(); }
                 catch { }
+                // The rollback undid an insert too, so the next save inserts again.
+                mID = idBeforeSave;
                 mLastError = e;
                 // A negative result means failure; -1001 when the exception carries no code.
                 return (e is jmsException) ? ((jmsException)e).RetId : -1001;

@@ -173,6 +173,7 @@ namespace cz.belletix.workflow.workflowbase
             // The period is not checked here; ValidTo may come before ValidFrom.
             p.AddDateTime("VALIDTO", ValidTo);
             /*******************************/
+            Int64 idBeforeSave = mID;
             try
             {
                 DR.IDSTEPINTERVAL = mDB.InsertOrUpdateRecord(Entity, "stepinterval", "IDSTEPINTERVAL", mID, p);
@@ -189,6 +190,8 @@ namespace cz.belletix.workflow.workflowbase
                 // Also rolls back an outer transaction; errors from the rollback are swallowed.
                 try { DB.RollbackTransaction(); }
                 catch { }
+                // The rollback undid an insert too, so the next save inserts again.
+                mID = idBeforeSave;
                 mLastError = e;
                 // -1001 for failures without a jmsException code.
                 return (e is jmsException) ? ((jmsException)e).RetId : -1001;

@@ -165,6 +165,7 @@ namespace cz.belletix.workflow.workflowbase
             p.AddDateTime("VALIDFROM", ValidFrom);
             p.AddDateTime("VALIDTO", ValidTo);
             /*******************************/
+            Int64 idBeforeSave = mID;
             try
             {
                 DR.IDSTEPRULE = mDB.InsertOrUpdateRecord(Entity, "steprule", "IDSTEPRULE", mID, p);
@@ -181,6 +182,8 @@ namespace cz.belletix.workflow.workflowbase
                 // Also rolls back an outer transaction; errors from the rollback are swallowed.
                 try { DB.RollbackTransaction(); }
                 catch { }
+                // The rollback undid an insert too, so the next save inserts again.
+                mID = idBeforeSave;
                 mLastError = e;
                 // -1001 for failures without a jmsException code.
                 return (e is jmsException) ? ((jmsException)e).RetId : -1001;

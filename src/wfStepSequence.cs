@@ -140,6 +140,7 @@ namespace cz.belletix.workflow.workflowbase
             // The validity period is stored as given, without checking its order.
             p.AddDateTime("VALIDTO", ValidTo);
             /*******************************/
+            Int64 idBeforeSave = mID;
             try
             {
                 DR.IDSTEPSEQUENCE = mDB.InsertOrUpdateRecord(Entity, "stepsequence", "IDSTEPSEQUENCE", mID, p);
@@ -156,6 +157,8 @@ namespace cz.belletix.workflow.workflowbase
                 // Also rolls back an outer transaction; errors from the rollback are swallowed.
                 try { DB.RollbackTransaction(); }
                 catch { }
+                // The rollback undid an insert too, so the next save inserts again.
+                mID = idBeforeSave;
                 mLastError = e;
                 // -1001 for failures without a jmsException code.
                 return (e is jmsException) ? ((jmsException)e).RetId : -1001;

@@ -209,6 +209,7 @@ namespace cz.belletix.workflow.workflowbase
             pc.AddString("RULESETDEFINITION", RuleSetDefinition);
             pc.AddDateTime("VALIDFROM", ValidFrom);
             pc.AddDateTime("VALIDTO", ValidTo);
+            Int64 idBeforeSave = mID;
             try
             {
                 // Name and state are not table columns; they are stored through SetObjectName and
@@ -232,6 +233,8 @@ namespace cz.belletix.workflow.workflowbase
                 try
                 { DB.RollbackTransaction(); }
                 catch { }
+                // The rollback undid an insert too, so the next save inserts again.
+                mID = idBeforeSave;
                 mLastError = ex;
                 // A jmsException returns its own code; any other failure returns -1001. Callers
                 // tell failure apart from an ID by a negative value.

@@ -114,6 +114,29 @@ namespace cz.belletix.workflow.workflowbase.tests
         }
 
         [Fact]
+        public void ANewRecordWhoseSaveFailedIsInsertedByTheNextSave()
+        {
+            wfProcess process = new wfProcess(db);
+            process.IdProcessTemplate = 100;
+            process.IdAuthor = 7;
+            process.instanceRules = new RuleDescription[0];
+            process.StateCode = "NOSUCH";
+            Assert.True(process.Save(7) < 0);
+            process.StateCode = "INSERT";
+            long idProcess = process.Save(7);
+            Assert.True(new wfProcess(db, idProcess).IsLoaded);
+            Assert.Equal(3, wfUtils.GetSteps(db, idProcess, false)[0].Tables[0].Rows.Count);
+
+            wfStepTemplate template = new wfStepTemplate(db);
+            template.IdProcessTemplate = 999;
+            template.Code = "SPARE";
+            template.StateCode = "NOSUCH";
+            Assert.True(template.Save(7) < 0);
+            template.StateCode = "INSERT";
+            Assert.True(new wfStepTemplate(db, template.Save(7)).IsLoaded);
+        }
+
+        [Fact]
         public void MapFindsThisProcesssInstancesOfTemplates()
         {
             long idProcess = Db.StartProcess(db, 7);
