@@ -850,7 +850,6 @@ UNION
 SELECT IDSTEPAFTER, LEVEL + 1 LEV 
 FROM STEPSEQUENCE
 WHERE @NOW BETWEEN VALIDFROM AND VALIDTO START WITH IDSTEPBEFORE = @IDFIRSTSTEP CONNECT BY PRIOR IDSTEPAFTER = IDSTEPBEFORE
-ORDER BY LEV ASC
 ) AUX 
 JOIN STEP S ON (AUX.IDSTEP = S.IDSTEP)
 JOIN STEPTEMPLATE ST ON (S.IDSTEPTEMPLATE = ST.IDSTEPTEMPLATE)
@@ -866,11 +865,12 @@ LEFT OUTER JOIN STEPOWNER SO ON (AUX.IDSTEP = SO.IDSTEP AND @NOW BETWEEN SO.VALI
 
             if (!includeCanceled)
             {
-                // The filter is appended after the joins, so it applies to the whole ordered
-                // result.
+                // The filter is appended after the joins, so it applies to the whole result.
                 sql += @" WHERE GetObjectStateCode(S.IDSTEP, @NOW) != @STATECODE";
                 prms.AddString("STATECODE", "CANCELED");
             }
+            // Only the outer query's order holds through the joins.
+            sql += " ORDER BY AUX.LEV";
 
             DataTable table = new DataTable();
             DB.FillDataTable(table, sql, prms);
