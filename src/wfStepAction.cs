@@ -173,7 +173,7 @@ namespace cz.belletix.workflow.workflowbase
             ParameterCollection p = new ParameterCollection(DB);
             p.AddLong("IDSTEP", IdStep);
             p.AddLong("IDACTTYPE", IdActType);
-            p.AddString("IDUSER", IdUser);
+            p.AddLong("IDUSER", IdUser);
             // The action date is always the current time; a value set through ActionDate is not
             // saved.
             p.AddDateTime("ACTIONDATE", DateTime.Now);

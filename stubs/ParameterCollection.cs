@@ -15,8 +15,8 @@ namespace cz.belletix.db
 
         public void AddLong(string name, long value) { Add(name, value); }
 
-        /// <summary>Takes any value the callers hand in as text; null is bound as NULL.</summary>
-        public void AddString(string name, object value) { Add(name, value); }
+        /// <summary>Null is bound as NULL.</summary>
+        public void AddString(string name, string value) { Add(name, value); }
 
         public void AddDateTime(string name, DateTime value) { Add(name, value); }
 
