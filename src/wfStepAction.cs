@@ -105,6 +105,7 @@ namespace cz.belletix.workflow.workflowbase
             CallLoadEvent(this);
             String sql =
                  "SELECT "
+                          + "A.IDSTEPACTION, "
                           + "A.IDSTEP, "
                           + "A.IDACTTYPE, "
                           + "A.IDUSER, "

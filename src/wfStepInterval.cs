@@ -103,6 +103,7 @@ namespace cz.belletix.workflow.workflowbase
             CallLoadEvent(this);
             String sql =
                  "SELECT IDSTEP, "
+                          + "IDSTEPINTERVAL, "
                           + "IDSTEPINTERVALTEMPLATE, "
                           + "CODEINTERVALTYPE, "
                           + "DAYS, "

@@ -82,6 +82,7 @@ namespace cz.belletix.workflow.workflowbase
             CallLoadEvent(this);
             String sql =
                  "SELECT IDSTEPBEFORE, "
+                          + "IDSTEPSEQUENCE, "
                           + "IDSTEPAFTER, "
                           + "VALIDFROM, "
                           + "VALIDTO "
