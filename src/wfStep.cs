@@ -103,7 +103,7 @@ namespace cz.belletix.workflow.workflowbase
 			
 			// NAME and STATECODE are the values valid at load time, resolved for the current
 			// language.
-			string sqlLoad = @"SELECT IDSTEPTEMPLATE, IDPROCESS, IDSTEPGROUP, CODE, GetObjectStateCode(IDSTEP, @NOW) STATECODE, GetObjectName(IDSTEP, @CODELANG, @NOW) NAME FROM STEP WHERE IDSTEP = @ID";
+			string sqlLoad = @"SELECT IDSTEP, IDSTEPTEMPLATE, IDPROCESS, IDSTEPGROUP, CODE, GetObjectStateCode(IDSTEP, @NOW) STATECODE, GetObjectName(IDSTEP, @CODELANG, @NOW) NAME FROM STEP WHERE IDSTEP = @ID";
             ParameterCollection altr = new ParameterCollection(this.mDB);
 			altr.AddLong("ID",id);
             altr.AddString("CODELANG", this.mCodeLanguage);
