@@ -85,9 +85,12 @@ namespace cz.belletix.workflow.workflowbase
 
             wfname.Name = objectName;
             long ret1 = wfname.Save(IdUser);
-            // A failed save is only recorded, not returned; the link is still attempted and ret1
-            // is returned if it succeeds.
-            if (ret1 < 0) this.mLastError = wfname.LastError;
+            // A name that was not saved is not linked.
+            if (ret1 < 0)
+            {
+                this.mLastError = wfname.LastError;
+                return ret1;
+            }
 
 
             // Links the name to this object; this also ends any other current link of that name.
