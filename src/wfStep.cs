@@ -732,7 +732,7 @@ namespace cz.belletix.workflow.workflowbase
 								FROM STEP S JOIN STEPTEMPLATE ST ON (S.IDSTEPTEMPLATE = ST.IDSTEPTEMPLATE) 
 								JOIN OBJECT_STATE OS ON OS.ID0 = S.IDSTEP AND @NOW BETWEEN OS.VALIDFROM AND OS.VALIDTO
 								WHERE S.IDPROCESS = (SELECT IDPROCESS FROM STEP WHERE IDSTEP = @IDCURRENTSTEP) 
-								AND ST.CODE = @STEPTEMPLATECODE 
+								AND ST.CODE = @STEPTEMPLATECODE AND GetObjectStateCode(S.IDSTEP, @NOW) != 'CANCELED'
 								ORDER BY DECODE(GetObjectStateCode(S.IDSTEP, @NOW), 'INPROCESS', 1, 'CLOSED', 2, 3), OS.VALIDFROM DESC";								
 				
 				ParameterCollection altr = new ParameterCollection(this.DB);
@@ -742,10 +742,10 @@ namespace cz.belletix.workflow.workflowbase
 
 				DataTable dt = new DataTable();
 				this.DB.FillDataTable(dt, sel, altr);
-				// Throws when no step of the process uses the return template. The catch below
+				// Throws when no live step of the process uses the return template. The catch below
 				// rolls back and wraps the error. Rows are ordered so an INPROCESS step is picked
-				// first, then a CLOSED one, then any other state, with the most recent state
-				// change winning within each group.
+				// first, then a CLOSED one, then any other state but CANCELED, with the most recent
+				// state change winning within each group.
 				Int64 idTargetStep = Convert.ToInt64(dt.Rows[0]["IDSTEP"]);
 				
 				//najít krok zobrazený jako další k předchozímu kroku (ještě neučiněno nic)
