@@ -770,12 +770,13 @@ AND @NOW BETWEEN ST.VALIDFROM AND ST.VALIDTO AND GetObjectStateCode(S.IDSTEP, @N
                 // still valid.
                 ws.SetObjectState("CANCELED", idUser);
 
-                sql = @"UPDATE STEPSEQUENCE SET VALIDTO = @NOW WHERE (IDSTEPBEFORE = @ID OR IDSTEPAFTER = @ID) AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+                sql = @"UPDATE STEPSEQUENCE SET VALIDTO = @VALIDTO WHERE (IDSTEPBEFORE = @ID OR IDSTEPAFTER = @ID) AND @NOW BETWEEN VALIDFROM AND VALIDTO";
                 prms = new ParameterCollection(DB);
                 prms.AddLong("ID", ws.ID);
-                // VALIDTO is set one second in the past, so the closed sequences fall outside every
-                // "@NOW BETWEEN VALIDFROM AND VALIDTO" filter from now on.
-                prms.AddDateTime("NOW", DateTime.Now.AddSeconds(-1));
+                // The sequences valid now get VALIDTO one second in the past, so they fall outside
+                // every "@NOW BETWEEN VALIDFROM AND VALIDTO" filter from now on.
+                prms.AddDateTime("VALIDTO", DateTime.Now.AddSeconds(-1));
+                prms.AddDateTime("NOW", DateTime.Now);
                 DB.ExecuteNonQuery(sql, prms);
 
                 // The gap is bridged only when the removed step had both a predecessor and a

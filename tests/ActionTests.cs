@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Threading;
 using cz.belletix.db;
 using Xunit;
 
@@ -115,8 +114,6 @@ namespace cz.belletix.workflow.workflowbase.tests
         public void BackChainsTheCopiesPastAStepThatIsNotGenerated()
         {
             long idProcess = Db.StartProcess(db, 7);
-            // RemoveStep ends the sequences that were valid a second ago.
-            Thread.Sleep(1100);
             wfUtils.RemoveStep(db, idProcess, new[] { "REVIEW" }, 7);
             wfUtils.AddStep(db, idProcess, new[] { "ARCHIVE", "REVIEW" }, new RuleDescription[0], 7);
             Assert.Equal(StepActionResult.ACTION_OK, wfUtils.ActStep(db, idProcess, "SUBMIT", "BACK",

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Linq;
-using System.Threading;
 using cz.belletix.db;
 using Xunit;
 
@@ -45,8 +44,6 @@ namespace cz.belletix.workflow.workflowbase.tests
             long idProcess = Db.StartProcess(db, 7);
             wfProcess process = new wfProcess(db, idProcess);
             long idSubmit = process.MapStep(120), idReview = process.MapStep(121), idApprove = process.MapStep(122);
-            // RemoveStep ends the sequences that were valid a second ago.
-            Thread.Sleep(1100);
             wfUtils.RemoveStep(db, idProcess, new[] { "REVIEW" }, 7);
 
             Assert.Equal("CANCELED", new wfStep(db, idReview).StateCode);
@@ -65,7 +62,6 @@ namespace cz.belletix.workflow.workflowbase.tests
         {
             long idProcess = wfUtils.CreateProcess(db, "APPROVAL", new RuleDescription[0], 7);
             wfProcess process = new wfProcess(db, idProcess);
-            Thread.Sleep(1100);
             wfUtils.RemoveStep(db, idProcess, new[] { "SUBMIT" }, 7);
             Assert.Equal(process.MapStep(121), wfProcess.GetFirstStepId(db, idProcess));
 
