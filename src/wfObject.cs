@@ -179,6 +179,17 @@ namespace cz.belletix.workflow.workflowbase
         }
 
         /// <summary>
+        /// Rolls back the transaction of a failing method that opened it itself; a caller's
+        /// transaction is left to the caller. A failed rollback is swallowed so the first error is kept.
+        /// </summary>
+        internal static void RollbackOwnTransaction(DBLib db, bool wasTransactionOpen)
+        {
+            if (wasTransactionOpen) return;
+            try { db.RollbackTransaction(); }
+            catch { }
+        }
+
+        /// <summary>
         /// Returns a next value from Sequence (Db Object) for a given code
         /// </summary>
         /// <param name="db">Db connection</param>
@@ -232,12 +243,7 @@ namespace cz.belletix.workflow.workflowbase
             }
             catch
             {
-                // A transaction opened here is rolled back here; the caller's is left to the caller.
-                if (!bIsTransactionOpen)
-                {
-                    try { db.RollbackTransaction(); }
-                    catch { }
-                }
+                RollbackOwnTransaction(db, bIsTransactionOpen);
                 throw;
             }
         }

@@ -728,12 +728,7 @@ WHERE IDSTEPTEMPLATE = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
             }
             catch
             {
-                // A transaction opened here is rolled back here; the caller's is left to the caller.
-                if (!isOpenTrans)
-                {
-                    try { DB.RollbackTransaction(); }
-                    catch { }
-                }
+                RollbackOwnTransaction(DB, isOpenTrans);
                 throw;
             }
         }
@@ -798,12 +793,7 @@ AND @NOW BETWEEN ST.VALIDFROM AND ST.VALIDTO AND GetObjectStateCode(S.IDSTEP, @N
             }
             catch
             {
-                // A transaction opened here is rolled back here; the caller's is left to the caller.
-                if (!isOpenTrans)
-                {
-                    try { DB.RollbackTransaction(); }
-                    catch { }
-                }
+                RollbackOwnTransaction(DB, isOpenTrans);
                 throw;
             }
         }

@@ -340,12 +340,7 @@ namespace cz.belletix.workflow.workflowbase
 			}
 			catch
 			{
-				// A transaction opened here is rolled back here; the caller's is left to the caller.
-				if (!bIsTransactionOpen)
-				{
-					try { this.DB.RollbackTransaction(); }
-					catch { }
-				}
+				RollbackOwnTransaction(this.DB, bIsTransactionOpen);
 				throw;
 			}
         }
@@ -380,12 +375,7 @@ namespace cz.belletix.workflow.workflowbase
             }
             catch
             {
-                // A transaction opened here is rolled back here; the caller's is left to the caller.
-                if (!bIsTransactionOpen)
-                {
-                    try { this.DB.RollbackTransaction(); }
-                    catch { }
-                }
+                RollbackOwnTransaction(this.DB, bIsTransactionOpen);
                 throw;
             }
 

@@ -346,12 +346,7 @@ namespace cz.belletix.workflow.workflowbase
       }
       catch
       {
-        // A transaction opened here is rolled back here; the caller's is left to the caller.
-        if (!wasTransactionStarted)
-        {
-          try { DB.RollbackTransaction(); }
-          catch { }
-        }
+        wfObject.RollbackOwnTransaction(DB, wasTransactionStarted);
         throw;
       }
     }
@@ -380,12 +375,7 @@ namespace cz.belletix.workflow.workflowbase
       }
       catch
       {
-        // A transaction opened here is rolled back here; the caller's is left to the caller.
-        if (!wasTransactionStarted)
-        {
-          try { DB.RollbackTransaction(); }
-          catch { }
-        }
+        wfObject.RollbackOwnTransaction(DB, wasTransactionStarted);
         throw;
       }
     }
@@ -435,12 +425,7 @@ namespace cz.belletix.workflow.workflowbase
       }
       catch
       {
-        // A transaction opened here is rolled back here; the caller's is left to the caller.
-        if (!wasTransactionStarted)
-        {
-          try { DB.RollbackTransaction(); }
-          catch { }
-        }
+        wfObject.RollbackOwnTransaction(DB, wasTransactionStarted);
         throw;
       }
     }
@@ -562,12 +547,7 @@ namespace cz.belletix.workflow.workflowbase
       }
       catch
       {
-        // A transaction opened here is rolled back here; the caller's is left to the caller.
-        if (!wasTransactionStarted)
-        {
-          try { DB.RollbackTransaction(); }
-          catch { }
-        }
+        wfObject.RollbackOwnTransaction(DB, wasTransactionStarted);
         throw;
       }
     }
