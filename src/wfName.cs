@@ -243,16 +243,14 @@ namespace cz.belletix.workflow.workflowbase
                     dbPars.AddDateTime("VALIDTO", wfConst.MaxDate);
 
                     // An ID of 0 makes InsertOrUpdateRecord insert a new row.
-                    long IID = 0;
-                    IID = mDB.InsertOrUpdateRecord("OBJECT_NAME", "objectname", "IDOBJECTNAME", IID, dbPars);
+                    long idObjectName = mDB.InsertOrUpdateRecord("OBJECT_NAME", "objectname", "IDOBJECTNAME", 0, dbPars);
 
                     // Log event
-                    string logOperation = "ASSOC_NAME";
-                    jmsException.MinusCheck(base.SetLog(logOperation, IdUser), "Log failed.", this);
+                    jmsException.MinusCheck(base.SetLog("ASSOC_NAME", IdUser), "Log failed.", this);
 
                     if (!bIsTransactionOpen) base.DB.CommitTransaction();
                 
-                    return IID;
+                    return idObjectName;
                 }
 
                 if (!bIsTransactionOpen) base.DB.CommitTransaction();

@@ -139,8 +139,6 @@ namespace cz.belletix.workflow.workflowbase
                 if (dt.Rows.Count == 0)
                 {
                     // if row not exist then new 
-                    long idstate = 0;
-
                     // Ends whatever state the object currently holds, so it has at most one
                     // current state; the end is one second back, as in name links.
                     sql = @"UPDATE OBJECT_STATE SET VALIDTO = @VALIDTO
@@ -157,7 +155,8 @@ namespace cz.belletix.workflow.workflowbase
                     dbPars.AddDateTime("VALIDFROM", DateTime.Now);
                     dbPars.AddDateTime("VALIDTO", wfConst.MaxDate);
 
-                    idstate = mDB.InsertOrUpdateRecord("OBJECT_STATE", "objectstate", "IDOBJECTSTATE", idstate, dbPars);
+                    // An ID of 0 makes InsertOrUpdateRecord insert a new row.
+                    long idstate = mDB.InsertOrUpdateRecord("OBJECT_STATE", "objectstate", "IDOBJECTSTATE", 0, dbPars);
 
                     if (!bIsTransactionOpen) base.DB.CommitTransaction();
                     return idstate;

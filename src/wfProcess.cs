@@ -696,7 +696,6 @@ WHERE IDSTEPTEMPLATE = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
                         throw wfsr.LastError;
                 }
 
-                wfProcess wfp = new wfProcess(DB, idProcess);
                 long idPrevStep = GetActiveStepId(idProcess, DB);
                 // With no single INPROCESS step (none opened yet, or all closed), the walk starts from
                 // the first step.
@@ -707,7 +706,6 @@ WHERE IDSTEPTEMPLATE = @IDSTEPTEMPLATE AND @NOW BETWEEN VALIDFROM AND VALIDTO";
                 // idPrevStep ends as the last step of the chain.
                 while ((idCurrStep = wfStep.GetNextStepId(DB, idCurrStep, true)) != long.MinValue)
                 {
-                    wfStep wfs = new wfStep(DB, idCurrStep);
                     idPrevStep = idCurrStep;
                 }
 

@@ -300,14 +300,13 @@ namespace cz.belletix.workflow.workflowbase
 		/// </summary>
 		public Int64 AddStepOwner(Int64 idUserOwner, Int64 idUser)
         {
-			string sqlUpd;
             bool bIsTransactionOpen = this.DB.IsTransactionOpen;
             if (!bIsTransactionOpen)
                 this.DB.BeginTransaction();
 			
 			try
 			{
-				sqlUpd = @"SELECT IDSTEPOWNER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+				string sqlUpd = @"SELECT IDSTEPOWNER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 				ParameterCollection altr = new ParameterCollection(this.DB);
 				altr.AddLong("IDSTEP", this.ID);
 				altr.AddLong("IDUSER", idUserOwner);		
@@ -323,7 +322,6 @@ namespace cz.belletix.workflow.workflowbase
 					return Convert.ToInt64(dtf.Rows[0]["IDSTEPOWNER"]);
 				}
 			
-				Int64 idStepOwner = 0;
 				altr = new ParameterCollection(this.DB);
 				altr.AddLong("IDSTEP", this.ID);
 				altr.AddLong("IDUSER", idUserOwner);
@@ -331,7 +329,7 @@ namespace cz.belletix.workflow.workflowbase
 				altr.AddDateTime("VALIDTO", wfConst.MaxDate);
 
 				// An id of 0 makes InsertOrUpdateRecord insert a new row.
-				idStepOwner = this.DB.InsertOrUpdateRecord( "StepOwner", "stepowner", "IdStepOwner", idStepOwner, altr);
+				Int64 idStepOwner = this.DB.InsertOrUpdateRecord( "StepOwner", "stepowner", "IdStepOwner", 0, altr);
             
 				if (!bIsTransactionOpen)
 					this.DB.CommitTransaction();
@@ -875,8 +873,6 @@ namespace cz.belletix.workflow.workflowbase
 
 					//cancel předchozí krok				
 					step = new wfStep(this.mDB, idFirstTo);
-					// The returned code is discarded.
-					step.getCodeStepTemplate();
 					step.SetObjectState("CANCELED", idUser);
 
 					//pokud se má generovat, pak
@@ -991,10 +987,9 @@ namespace cz.belletix.workflow.workflowbase
 				// The step that triggered the return is cancelled as well. The new copy of the
 				// target then becomes the only step in progress.
 				this.SetObjectState("CANCELED", idUser);
-				StepActionResult nextStepOperationsResult;
 				// The copy is opened with ignoreRights set to true, because its state is INSERT
 				// and would otherwise fail the INPROCESS check.
-				nextStepOperationsResult = stepAll.OpenStep(idUser, idBackStepOwners, true);
+				StepActionResult nextStepOperationsResult = stepAll.OpenStep(idUser, idBackStepOwners, true);
 				if(nextStepOperationsResult != StepActionResult.ACTION_OK)
 				{
 					try

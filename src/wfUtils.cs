@@ -196,11 +196,9 @@ namespace cz.belletix.workflow.workflowbase
 
       for (int i = 0; i < idProcesses.Length; i++)
       {
-        DataTable processSteps;
-
         wfProcess process = new wfProcess(DB, idProcesses[i]);
 
-        processSteps = process.GetProcessSteps(includeCanceled);
+        DataTable processSteps = process.GetProcessSteps(includeCanceled);
 
         steps[i] = new DataSet();
         steps[i].Tables.Add(processSteps);
