@@ -742,13 +742,13 @@ namespace cz.belletix.workflow.workflowbase
 				altr.AddLong("IDSTEP", idTargetStep);
 				altr.AddDateTime("NOW", DateTime.Now);
 
-				DataTable dtBest = new DataTable();
-				this.DB.FillDataTable(dtBest, sel, altr);
+				DataTable dtAfterTarget = new DataTable();
+				this.DB.FillDataTable(dtAfterTarget, sel, altr);
 				// Only the first live successor is followed. If the target step branches to
 				// several steps, only one branch is walked and cancelled.
-				Int64 idBestNextStep = Int64.MinValue;
-				if (dtBest.Rows.Count > 0)
-					idBestNextStep = Convert.ToInt64(dtBest.Rows[0]["IDSTEPAFTER"]);
+				Int64 idStepAfterTarget = Int64.MinValue;
+				if (dtAfterTarget.Rows.Count > 0)
+					idStepAfterTarget = Convert.ToInt64(dtAfterTarget.Rows[0]["IDSTEPAFTER"]);
 				
 				//najít řádek určující zobrazení aktuální šablony jako "neaktivní krok"
 				sel = @"SELECT IDSTEPSEQUENCE, IDSTEPBEFORE FROM STEPSEQUENCE WHERE IDSTEPAFTER = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
@@ -756,43 +756,43 @@ namespace cz.belletix.workflow.workflowbase
 				altr.AddLong("IDSTEP", idTargetStep);
 				altr.AddDateTime("NOW", DateTime.Now);
 
-				DataTable dtAll = new DataTable();
-				this.DB.FillDataTable(dtAll, sel, altr);
+				DataTable dtIntoTarget = new DataTable();
+				this.DB.FillDataTable(dtIntoTarget, sel, altr);
 				// This is the sequence link that points into the target step. It is later ended
 				// and redirected to the new copy, so the chain before the target stays connected.
-				Int64 idAllCancelStep = Int64.MinValue;
-				Int64 idAllCancelSeq = Int64.MinValue;
-				if (dtAll.Rows.Count > 0)
+				Int64 idStepBeforeTarget = Int64.MinValue;
+				Int64 idSequenceIntoTarget = Int64.MinValue;
+				if (dtIntoTarget.Rows.Count > 0)
 				{
-					idAllCancelStep = Convert.ToInt64(dtAll.Rows[0]["IDSTEPBEFORE"]);
-					idAllCancelSeq = Convert.ToInt64(dtAll.Rows[0]["IDSTEPSEQUENCE"]);
+					idStepBeforeTarget = Convert.ToInt64(dtIntoTarget.Rows[0]["IDSTEPBEFORE"]);
+					idSequenceIntoTarget = Convert.ToInt64(dtIntoTarget.Rows[0]["IDSTEPSEQUENCE"]);
 				}
 
 				// Builds the code prefix from the year and month, with the month padded to width
 				// two using a space rather than a zero. For March 2024 it gives "S/2024/ 3/".
-				string codename = "S/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+				string codePrefix = "S/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
 				
 
 				//založit nový krok
 				wfStep step = new wfStep(this.DB, idTargetStep);
-				wfStep stepAll = new wfStep(this.mDB);
-				Int64 codeseq = GetSequenceNextVal( this.mDB, codename);
+				wfStep targetCopy = new wfStep(this.mDB);
+				Int64 nextVal = GetSequenceNextVal( this.mDB, codePrefix);
 				
-				stepAll.IdStepTemplate = step.IdStepTemplate;
-				stepAll.IdProcess = step.IdProcess;
-				stepAll.IdStepGroup = step.IdStepGroup;
-				stepAll.Name = step.Name;
+				targetCopy.IdStepTemplate = step.IdStepTemplate;
+				targetCopy.IdProcess = step.IdProcess;
+				targetCopy.IdStepGroup = step.IdStepGroup;
+				targetCopy.Name = step.Name;
 				// The counter is padded to six characters with spaces. A counter of 42 on the
 				// prefix above gives "S/2024/ 3/    42".
-				stepAll.Code = codename + codeseq.ToString().PadLeft(6, ' ');
-				stepAll.StateCode = "INSERT";		
+				targetCopy.Code = codePrefix + nextVal.ToString().PadLeft(6, ' ');
+				targetCopy.StateCode = "INSERT";		
 				
-				Int64 idNewAllStep = stepAll.Save(idUser);
-				if (idNewAllStep < 0)
-					throw stepAll.LastError;
+				Int64 idTargetCopy = targetCopy.Save(idUser);
+				if (idTargetCopy < 0)
+					throw targetCopy.LastError;
 				
 				//akátně vše za ASAP kroky taky CANCELUJ
-				if (idAllCancelSeq != Int64.MinValue)
+				if (idSequenceIntoTarget != Int64.MinValue)
 				{
 					sel = "UPDATE STEPSEQUENCE SET VALIDTO = @VALIDTO WHERE IDSTEPSEQUENCE = @IDSEQ";
 					altr = new ParameterCollection(this.DB);
@@ -800,17 +800,17 @@ namespace cz.belletix.workflow.workflowbase
 					// theDate. The two never overlap for a BETWEEN lookup, so the previous step
 					// always has exactly one current successor.
 					altr.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
-					altr.AddLong("IDSEQ", idAllCancelSeq);
+					altr.AddLong("IDSEQ", idSequenceIntoTarget);
 					this.DB.ExecuteNonQuery(sel, altr);
 
-					wfStepSequence stepSeqAll = new wfStepSequence(this.mDB);
-					stepSeqAll.IdStepBefore = idAllCancelStep;
-					stepSeqAll.IdStepAfter = idNewAllStep;			
-					stepSeqAll.ValidFrom = theDate;
-					stepSeqAll.ValidTo = wfConst.MaxDate;		
+					wfStepSequence sequenceIntoCopy = new wfStepSequence(this.mDB);
+					sequenceIntoCopy.IdStepBefore = idStepBeforeTarget;
+					sequenceIntoCopy.IdStepAfter = idTargetCopy;			
+					sequenceIntoCopy.ValidFrom = theDate;
+					sequenceIntoCopy.ValidTo = wfConst.MaxDate;		
 
-					if (stepSeqAll.Save(idUser) < 0)
-						throw stepSeqAll.LastError;
+					if (sequenceIntoCopy.Save(idUser) < 0)
+						throw sequenceIntoCopy.LastError;
 				}
 				// The original target is cancelled only after its replacement is saved and linked.
 				// The queries below still read its rules by its own id, because they do not filter
@@ -818,9 +818,9 @@ namespace cz.belletix.workflow.workflowbase
 				step.SetObjectState("CANCELED", idUser);
 
 				//udělej stejný krok, jako předtím					
-				Int64 idFirstFrom = idTargetStep;
-				Int64 idFirstTo = idBestNextStep;
-				Int64 idFirstSeqCopy = idNewAllStep;				
+				Int64 idFrom = idTargetStep;
+				Int64 idTo = idStepAfterTarget;
+				Int64 idLastCopy = idTargetCopy;				
 
 				//naplnit datatable s rulami kroku k editaci šablony zobrazení jako "další krok"
 				sel = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC, MANUALLYEDITED FROM STEPRULE WHERE ID0 = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";				
@@ -828,19 +828,19 @@ namespace cz.belletix.workflow.workflowbase
 				altr.AddLong("IDSTEP", idTargetStep);				
 				altr.AddDateTime("NOW", DateTime.Now);
 
-				DataTable dtSRSAll = new DataTable();
-				this.mDB.FillDataTable(dtSRSAll, sel, altr);
+				DataTable dtTargetRules = new DataTable();
+				this.mDB.FillDataTable(dtTargetRules, sel, altr);
 				
-				codename = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+				codePrefix = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
 
-				foreach (DataRow dr in dtSRSAll.Rows)
+				foreach (DataRow dr in dtTargetRules.Rows)
 				{
 					wfStepRule stepRule = new wfStepRule(this.mDB);
 					stepRule.IdStepRuleTemplate = Convert.ToInt64(dr["IDSTEPRULETEMPLATE"]);
-					stepRule.Id0 = idNewAllStep;
+					stepRule.Id0 = idTargetCopy;
 					// Rule codes use the "SR/" prefix but reuse the step's sequence number. Every
 					// rule copied here therefore gets the same code.
-					stepRule.Code = codename + codeseq.ToString().PadLeft(6, ' ');
+					stepRule.Code = codePrefix + nextVal.ToString().PadLeft(6, ' ');
 					
 					// A replacement text from rules takes priority. An empty string from
 					// LocateRule means no override, and the stored RULEDESC is kept.
@@ -858,21 +858,21 @@ namespace cz.belletix.workflow.workflowbase
 
 
 				// Walks forward along the chain that followed the target step. Each pass ends the
-				// link into idFirstTo, cancels that step, and optionally regenerates it after
-				// idFirstSeqCopy. The loop stops when a step has no live, non-cancelled successor.
-				while(idFirstTo != Int64.MinValue)
+				// link into idTo, cancels that step, and optionally regenerates it after
+				// idLastCopy. The loop stops when a step has no live, non-cancelled successor.
+				while(idTo != Int64.MinValue)
 				{					
-					codename = "S/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+					codePrefix = "S/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
 					sel = @"UPDATE STEPSEQUENCE SET VALIDTO = @VALIDTO WHERE IDSTEPBEFORE = @IDBEF AND IDSTEPAFTER = @IDAFT AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 					altr = new ParameterCollection(this.DB);
 					altr.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
-					altr.AddLong("IDBEF", idFirstFrom);
-					altr.AddLong("IDAFT", idFirstTo);
+					altr.AddLong("IDBEF", idFrom);
+					altr.AddLong("IDAFT", idTo);
 					altr.AddDateTime("NOW", DateTime.Now);
 					this.DB.ExecuteNonQuery(sel, altr);
 
 					//cancel předchozí krok				
-					step = new wfStep(this.mDB, idFirstTo);
+					step = new wfStep(this.mDB, idTo);
 					step.SetObjectState("CANCELED", idUser);
 
 					//pokud se má generovat, pak
@@ -883,28 +883,28 @@ namespace cz.belletix.workflow.workflowbase
 					// Only templates flagged GENERATE = 'Y' are recreated. When a step is not
 					// regenerated, the last copy stays the predecessor for the next pass.
 					bool willGenerate = this.DB.GetResult(sel, altr) == "Y";
-					Int64 idNewFromStep = Int64.MinValue;
+					Int64 idStepCopy = Int64.MinValue;
 					if (willGenerate)
 					{
-						wfStep stepFirst = new wfStep(this.mDB);
-						codeseq = GetSequenceNextVal( this.mDB, codename);
+						wfStep stepCopy = new wfStep(this.mDB);
+						nextVal = GetSequenceNextVal( this.mDB, codePrefix);
 				
-						stepFirst.IdStepTemplate = step.IdStepTemplate;
+						stepCopy.IdStepTemplate = step.IdStepTemplate;
 						// The process id comes from the current step, not from the step being
 						// copied. Both are expected to belong to the same process.
-						stepFirst.IdProcess = this.IdProcess;
-						stepFirst.IdStepGroup = step.IdStepGroup;
-						stepFirst.Name = step.Name;
-						stepFirst.Code = codename + codeseq.ToString().PadLeft(6, ' ');
-						stepFirst.StateCode = "INSERT";		
+						stepCopy.IdProcess = this.IdProcess;
+						stepCopy.IdStepGroup = step.IdStepGroup;
+						stepCopy.Name = step.Name;
+						stepCopy.Code = codePrefix + nextVal.ToString().PadLeft(6, ' ');
+						stepCopy.StateCode = "INSERT";		
 				
-						idNewFromStep = stepFirst.Save(idUser);
-						if (idNewFromStep < 0)
-							throw stepFirst.LastError;					
+						idStepCopy = stepCopy.Save(idUser);
+						if (idStepCopy < 0)
+							throw stepCopy.LastError;					
 
 						wfStepSequence stepSeqCopy = new wfStepSequence(this.mDB);
-						stepSeqCopy.IdStepBefore = idFirstSeqCopy;
-						stepSeqCopy.IdStepAfter = idNewFromStep;			
+						stepSeqCopy.IdStepBefore = idLastCopy;
+						stepSeqCopy.IdStepAfter = idStepCopy;			
 						stepSeqCopy.ValidFrom = theDate;
 						stepSeqCopy.ValidTo = wfConst.MaxDate;		
 
@@ -914,16 +914,16 @@ namespace cz.belletix.workflow.workflowbase
 						//a naplnit jej intervaly ze zdrojového kroku
 						sel = @"SELECT CODEINTERVALTYPE, IDACTTYPE, IDSTEPINTERVALTEMPLATE, DAYS, MANUALLY FROM STEPINTERVAL WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 						altr = new ParameterCollection(this.mDB);
-						altr.AddLong("IDSTEP", idFirstTo);				
+						altr.AddLong("IDSTEP", idTo);				
 						altr.AddDateTime("NOW", DateTime.Now);
 
-						DataTable dtSRNew = new DataTable();
-						this.mDB.FillDataTable(dtSRNew, sel, altr);
+						DataTable dtIntervals = new DataTable();
+						this.mDB.FillDataTable(dtIntervals, sel, altr);
 				
-						foreach (DataRow dr in dtSRNew.Rows)
+						foreach (DataRow dr in dtIntervals.Rows)
 						{
 							wfStepInterval stepInt = new wfStepInterval(this.mDB);
-							stepInt.IdStep = idNewFromStep;						
+							stepInt.IdStep = idStepCopy;						
 							stepInt.IdStepIntervalTemplate = Convert.ToInt64(dr["IDSTEPINTERVALTEMPLATE"]);
 							stepInt.CodeIntervalType = dr["CODEINTERVALTYPE"].ToString();
 							stepInt.Days = Convert.ToInt16(dr["DAYS"]);
@@ -938,20 +938,20 @@ namespace cz.belletix.workflow.workflowbase
 						//naplnit datatable s rulami kroku k editaci šablony zobrazení jako "další krok"
 						sel = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC, MANUALLYEDITED FROM STEPRULE WHERE ID0 = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 						altr = new ParameterCollection(this.mDB);
-						altr.AddLong("IDSTEP", idFirstTo);				
+						altr.AddLong("IDSTEP", idTo);				
 						altr.AddDateTime("NOW", DateTime.Now);
 
-						DataTable dtSRS = new DataTable();
-						this.mDB.FillDataTable(dtSRS, sel, altr);
+						DataTable dtRules = new DataTable();
+						this.mDB.FillDataTable(dtRules, sel, altr);
 				
-						codename = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
+						codePrefix = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
 
-						foreach (DataRow dr in dtSRS.Rows)
+						foreach (DataRow dr in dtRules.Rows)
 						{
 							wfStepRule stepRule = new wfStepRule(this.mDB);
 							stepRule.IdStepRuleTemplate = Convert.ToInt64(dr["IDSTEPRULETEMPLATE"]);
-							stepRule.Id0 = idNewFromStep;
-							stepRule.Code = codename + codeseq.ToString().PadLeft(6, ' ');
+							stepRule.Id0 = idStepCopy;
+							stepRule.Code = codePrefix + nextVal.ToString().PadLeft(6, ' ');
 							string r = wfUtils.LocateRule(rules, stepRule.IdStepRuleTemplate );
 							if( r != string.Empty)
 								stepRule.RuleDesc = r;
@@ -969,19 +969,19 @@ namespace cz.belletix.workflow.workflowbase
 					//najít krok zobrazený jako další k předchozímu kroku (než budeme kopírovat)
 					sel = @"SELECT IDSTEPAFTER FROM STEPSEQUENCE WHERE IDSTEPBEFORE = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
 					altr = new ParameterCollection(this.DB);
-					altr.AddLong("IDSTEP", idFirstTo);
+					altr.AddLong("IDSTEP", idTo);
 					altr.AddDateTime("NOW", DateTime.Now);
 
 					DataTable dtNext = new DataTable();
 					this.DB.FillDataTable(dtNext, sel, altr);
-					Int64 idNextNextToProcess = Int64.MinValue;
+					Int64 idNextTo = Int64.MinValue;
 					if (dtNext.Rows.Count > 0)
-						idNextNextToProcess = Convert.ToInt64(dtNext.Rows[0]["IDSTEPAFTER"]);
+						idNextTo = Convert.ToInt64(dtNext.Rows[0]["IDSTEPAFTER"]);
 					
-					idFirstFrom = idFirstTo;
-					idFirstTo = idNextNextToProcess;
-					if (idNewFromStep != Int64.MinValue)
-						idFirstSeqCopy = idNewFromStep;					
+					idFrom = idTo;
+					idTo = idNextTo;
+					if (idStepCopy != Int64.MinValue)
+						idLastCopy = idStepCopy;					
 				}
 
 				// The step that triggered the return is cancelled as well. The new copy of the
@@ -989,8 +989,8 @@ namespace cz.belletix.workflow.workflowbase
 				this.SetObjectState("CANCELED", idUser);
 				// The copy is opened with ignoreRights set to true, because its state is INSERT
 				// and would otherwise fail the INPROCESS check.
-				StepActionResult nextStepOperationsResult = stepAll.OpenStep(idUser, idBackStepOwners, true);
-				if(nextStepOperationsResult != StepActionResult.ACTION_OK)
+				StepActionResult openResult = targetCopy.OpenStep(idUser, idBackStepOwners, true);
+				if(openResult != StepActionResult.ACTION_OK)
 				{
 					try
 					{
@@ -1000,7 +1000,7 @@ namespace cz.belletix.workflow.workflowbase
 					}
 					catch{}
 
-					return nextStepOperationsResult; 
+					return openResult; 
 				}
 
 				if (!bIsTransactionOpen)
