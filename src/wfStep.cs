@@ -104,13 +104,13 @@ namespace cz.belletix.workflow.workflowbase
 			// NAME and STATECODE are the values valid at load time, resolved for the current
 			// language.
 			string sqlLoad = @"SELECT IDSTEP, IDSTEPTEMPLATE, IDPROCESS, IDSTEPGROUP, CODE, GetObjectStateCode(IDSTEP, @NOW) STATECODE, GetObjectName(IDSTEP, @CODELANG, @NOW) NAME FROM STEP WHERE IDSTEP = @ID";
-            ParameterCollection altr = new ParameterCollection(this.mDB);
-			altr.AddLong("ID",id);
-            altr.AddString("CODELANG", this.mCodeLanguage);
-            altr.AddDateTime("NOW", DateTime.Now);
+            ParameterCollection prms = new ParameterCollection(this.mDB);
+			prms.AddLong("ID",id);
+            prms.AddString("CODELANG", this.mCodeLanguage);
+            prms.AddDateTime("NOW", DateTime.Now);
 
             this.DS = new tdsStep();
-			this.DB.FillDataTable(this.DS.STEP, sqlLoad, altr);
+			this.DB.FillDataTable(this.DS.STEP, sqlLoad, prms);
 			jmsObject.ReplaceDBNulls(this.DS);
 			// The step counts as loaded only when exactly one row comes back. Otherwise ID is
 			// reset to 0.
@@ -164,17 +164,17 @@ namespace cz.belletix.workflow.workflowbase
 			
 			
 			
-			ParameterCollection altr = new ParameterCollection(this.DB);
+			ParameterCollection prms = new ParameterCollection(this.DB);
 							
-			altr.AddLong("IDSTEPTEMPLATE", this.IdStepTemplate);
-			altr.AddLong("IDPROCESS", this.IdProcess);
-			altr.AddLong("IDSTEPGROUP", this.IdStepGroup);
-			altr.AddString("CODE", this.Code);
+			prms.AddLong("IDSTEPTEMPLATE", this.IdStepTemplate);
+			prms.AddLong("IDPROCESS", this.IdProcess);
+			prms.AddLong("IDSTEPGROUP", this.IdStepGroup);
+			prms.AddString("CODE", this.Code);
 			
 			Int64 idBeforeSave = this.mID;
 			try
 			{
-				this.DR.IDSTEP = this.mDB.InsertOrUpdateRecord( this.Entity, "step", "IDSTEP", this.mID, altr);
+				this.DR.IDSTEP = this.mDB.InsertOrUpdateRecord( this.Entity, "step", "IDSTEP", this.mID, prms);
 				this.mID = this.DR.IDSTEP;
 				
 				jmsException.MinusCheck( this.SetLog(logStmt, IdUser), "Log failed.", this);
@@ -246,20 +246,20 @@ namespace cz.belletix.workflow.workflowbase
                 txtSel = @"SELECT SQ.IDSTEPAFTER FROM STEPSEQUENCE SQ WHERE SQ.IDSTEPBEFORE = @ID AND @NOW BETWEEN SQ.VALIDFROM AND SQ.VALIDTO";                
             }
             
-            ParameterCollection altr = new ParameterCollection(DB);
-            altr.AddLong("ID", idStep);
-            altr.AddDateTime("NOW", DateTime.Now);
+            ParameterCollection prms = new ParameterCollection(DB);
+            prms.AddLong("ID", idStep);
+            prms.AddDateTime("NOW", DateTime.Now);
             if (codeNextStepTemplate != string.Empty)
-                altr.AddString("STEPTEMPLATECODE", codeNextStepTemplate);       
+                prms.AddString("STEPTEMPLATECODE", codeNextStepTemplate);       
 
             if (skipCanceled)
             {
                 txtSel += " AND GetObjectStateCode(IDSTEPAFTER, @NOW) <> @STATECODE";   
-                altr.AddString("STATECODE", "CANCELED");
+                prms.AddString("STATECODE", "CANCELED");
             }
 
             DataTable dt = new DataTable();
-            DB.FillDataTable(dt, txtSel, altr);
+            DB.FillDataTable(dt, txtSel, prms);
 
             if (dt.Rows.Count == 1)
             {
@@ -273,18 +273,18 @@ namespace cz.belletix.workflow.workflowbase
 		public Int64 GetPreviousStepId(bool skipCanceled)
 		{
 			string txtSel = @"SELECT IDSTEPBEFORE FROM STEPSEQUENCE WHERE IDSTEPAFTER = @ID AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-            ParameterCollection altr = new ParameterCollection(this.DB);
-            altr.AddLong("ID", this.ID);
-            altr.AddDateTime("NOW", DateTime.Now);
+            ParameterCollection prms = new ParameterCollection(this.DB);
+            prms.AddLong("ID", this.ID);
+            prms.AddDateTime("NOW", DateTime.Now);
 
             if (skipCanceled)
             {
                 txtSel += " AND GetObjectStateCode(IDSTEPBEFORE, @NOW) <> @STATECODE";
-                altr.AddString("STATECODE", "CANCELED");
+                prms.AddString("STATECODE", "CANCELED");
             }
 
 			DataTable dt = new DataTable();
-			this.DB.FillDataTable(dt, txtSel, altr);
+			this.DB.FillDataTable(dt, txtSel, prms);
 			
 			// The same rule applies as for successors: a result is given only for exactly one
 			// predecessor, and Int64.MinValue otherwise.
@@ -306,14 +306,14 @@ namespace cz.belletix.workflow.workflowbase
 			
 			try
 			{
-				string sqlUpd = @"SELECT IDSTEPOWNER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-				ParameterCollection altr = new ParameterCollection(this.DB);
-				altr.AddLong("IDSTEP", this.ID);
-				altr.AddLong("IDUSER", idUserOwner);		
-				altr.AddDateTime("NOW", DateTime.Now);		
+				string sel = @"SELECT IDSTEPOWNER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
+				ParameterCollection prms = new ParameterCollection(this.DB);
+				prms.AddLong("IDSTEP", this.ID);
+				prms.AddLong("IDUSER", idUserOwner);		
+				prms.AddDateTime("NOW", DateTime.Now);		
 			
 				DataTable dtf = new DataTable();
-				this.DB.FillDataTable(dtf, sqlUpd, altr);
+				this.DB.FillDataTable(dtf, sel, prms);
 			
 				if (dtf.Rows.Count != 0)
 				{
@@ -322,14 +322,14 @@ namespace cz.belletix.workflow.workflowbase
 					return Convert.ToInt64(dtf.Rows[0]["IDSTEPOWNER"]);
 				}
 			
-				altr = new ParameterCollection(this.DB);
-				altr.AddLong("IDSTEP", this.ID);
-				altr.AddLong("IDUSER", idUserOwner);
-				altr.AddDateTime("VALIDFROM", DateTime.Now);
-				altr.AddDateTime("VALIDTO", wfConst.MaxDate);
+				prms = new ParameterCollection(this.DB);
+				prms.AddLong("IDSTEP", this.ID);
+				prms.AddLong("IDUSER", idUserOwner);
+				prms.AddDateTime("VALIDFROM", DateTime.Now);
+				prms.AddDateTime("VALIDTO", wfConst.MaxDate);
 
 				// An id of 0 makes InsertOrUpdateRecord insert a new row.
-				Int64 idStepOwner = this.DB.InsertOrUpdateRecord( "StepOwner", "stepowner", "IdStepOwner", 0, altr);
+				Int64 idStepOwner = this.DB.InsertOrUpdateRecord( "StepOwner", "stepowner", "IdStepOwner", 0, prms);
             
 				if (!bIsTransactionOpen)
 					this.DB.CommitTransaction();
@@ -356,13 +356,13 @@ namespace cz.belletix.workflow.workflowbase
             try
             {
                 string sqlUpd = @"UPDATE STEPOWNER SET VALIDTO = @VALIDTO WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND IDUSER <> @IDUSER";            
-                ParameterCollection altr = new ParameterCollection(this.DB);
+                ParameterCollection prms = new ParameterCollection(this.DB);
 
-                altr.AddLong("IDSTEP", this.ID);
-                altr.AddLong("IDUSER", idUserOwner);
-                altr.AddDateTime("VALIDTO", DateTime.Now.AddSeconds(-1));
-                altr.AddDateTime("NOW", DateTime.Now);
-                this.DB.ExecuteNonQuery(sqlUpd, altr);
+                prms.AddLong("IDSTEP", this.ID);
+                prms.AddLong("IDUSER", idUserOwner);
+                prms.AddDateTime("VALIDTO", DateTime.Now.AddSeconds(-1));
+                prms.AddDateTime("NOW", DateTime.Now);
+                this.DB.ExecuteNonQuery(sqlUpd, prms);
 
                 Int64 idStepOwner = AddStepOwner(idUserOwner, idUser);
 
@@ -382,24 +382,24 @@ namespace cz.belletix.workflow.workflowbase
 		public DataTable getStepOwners()
 		{
 			string sel = @"SELECT IDUSER FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-			ParameterCollection altr = new ParameterCollection(this.DB);
-			altr.AddLong("IDSTEP", this.ID);
-			altr.AddDateTime("NOW", DateTime.Now);
+			ParameterCollection prms = new ParameterCollection(this.DB);
+			prms.AddLong("IDSTEP", this.ID);
+			prms.AddDateTime("NOW", DateTime.Now);
 			
 			DataTable dt = new DataTable();
-			this.DB.FillDataTable(dt, sel, altr);
+			this.DB.FillDataTable(dt, sel, prms);
 			return dt;
 		}
 
 		static public Int64  [] getAllowedUserGroupsToAct(DBLib DB, Int64 idStep)
 		{
 			string sel = @"SELECT DISTINCT AUGTA.IDUSERGROUP FROM STEP S JOIN ALLOWEDUSERGROUPTOACT AUGTA ON (S.IDSTEPTEMPLATE = AUGTA.IDSTEPTEMPLATE) WHERE S.IDSTEP = @IDSTEP AND @NOW BETWEEN AUGTA.VALIDFROM AND AUGTA.VALIDTO";
-			ParameterCollection altr = new ParameterCollection(DB);
-			altr.AddLong("IDSTEP", idStep);
-			altr.AddDateTime("NOW", DateTime.Now);
+			ParameterCollection prms = new ParameterCollection(DB);
+			prms.AddLong("IDSTEP", idStep);
+			prms.AddDateTime("NOW", DateTime.Now);
 			
 			DataTable dt = new DataTable();
-			DB.FillDataTable(dt, sel, altr);
+			DB.FillDataTable(dt, sel, prms);
 			Int64 [] ret = new Int64 [dt.Rows.Count];
 			int i = 0;
 			foreach(DataRow dr in dt.Rows)
@@ -413,12 +413,12 @@ namespace cz.belletix.workflow.workflowbase
         static public Int64[] getAllowedUserGroupsToAct(DBLib aDb, String aStepTemplateCode)
         {
             string sel = @"SELECT DISTINCT AUGTA.IDUSERGROUP FROM STEPTEMPLATE S JOIN ALLOWEDUSERGROUPTOACT AUGTA ON (S.IDSTEPTEMPLATE = AUGTA.IDSTEPTEMPLATE) WHERE S.CODE = @STEPCODE AND @NOW BETWEEN AUGTA.VALIDFROM AND AUGTA.VALIDTO";
-            ParameterCollection altr = new ParameterCollection(aDb);
-            altr.AddString("STEPCODE", aStepTemplateCode);
-            altr.AddDateTime("NOW", DateTime.Now);
+            ParameterCollection prms = new ParameterCollection(aDb);
+            prms.AddString("STEPCODE", aStepTemplateCode);
+            prms.AddDateTime("NOW", DateTime.Now);
 
             DataTable dt = new DataTable();
-            aDb.FillDataTable(dt, sel, altr);
+            aDb.FillDataTable(dt, sel, prms);
             Int64[] ret = new Int64[dt.Rows.Count];
             int i = 0;
             foreach (DataRow dr in dt.Rows)
@@ -441,14 +441,14 @@ namespace cz.belletix.workflow.workflowbase
 							ORDER BY SO.VALIDTO DESC, SO.VALIDFROM DESC "; 
 							
 			
-			ParameterCollection altr = new ParameterCollection(DB);
-			altr.AddLong("IDPROCESS", idProcess);
-			altr.AddString("STEPTEMPLATECODE", CodeStepTemplate);
-			altr.AddString("STATECANCELED", "CANCELED");
-			altr.AddDateTime("NOW", DateTime.Now);
+			ParameterCollection prms = new ParameterCollection(DB);
+			prms.AddLong("IDPROCESS", idProcess);
+			prms.AddString("STEPTEMPLATECODE", CodeStepTemplate);
+			prms.AddString("STATECANCELED", "CANCELED");
+			prms.AddDateTime("NOW", DateTime.Now);
 			
 			DataTable dt = new DataTable();
-			DB.FillDataTable(dt, sel, altr);
+			DB.FillDataTable(dt, sel, prms);
 			Int64 [] ipStepOwners = new Int64 [dt.Rows.Count];
 			int i = 0;
 			foreach(DataRow dr in dt.Rows)
@@ -462,12 +462,12 @@ namespace cz.belletix.workflow.workflowbase
 		static public Int64 getStepOwner(DBLib DB,  Int64 idStep)
 		{
 			string sel = @"SELECT * FROM STEPOWNER WHERE IDSTEP IN (@IDSTEP) AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-			ParameterCollection altr = new ParameterCollection(DB);
-			altr.AddLong("IDSTEP", idStep);
-			altr.AddDateTime("NOW", DateTime.Now);
+			ParameterCollection prms = new ParameterCollection(DB);
+			prms.AddLong("IDSTEP", idStep);
+			prms.AddDateTime("NOW", DateTime.Now);
 			
 			DataTable dt = new DataTable();
-			DB.FillDataTable(dt, sel, altr);
+			DB.FillDataTable(dt, sel, prms);
 
 			// Throws when the step has no current owner. When there are several, the first row
 			// returned wins.
@@ -484,12 +484,12 @@ namespace cz.belletix.workflow.workflowbase
 			if( this.mIsLoaded)
 			{
 				string sel = @"SELECT CODE FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE = @id AND @now BETWEEN VALIDFROM AND VALIDTO ";
-				ParameterCollection altr = new ParameterCollection(this.DB);
-				altr.AddLong("id", this.IdStepTemplate);
-				altr.AddDateTime("NOW", DateTime.Now);
+				ParameterCollection prms = new ParameterCollection(this.DB);
+				prms.AddLong("id", this.IdStepTemplate);
+				prms.AddDateTime("NOW", DateTime.Now);
 				
 				DataTable dt = new DataTable();
-				this.DB.FillDataTable(dt, sel, altr);
+				this.DB.FillDataTable(dt, sel, prms);
 
 				if (dt.Rows.Count == 1)
 					ret = Convert.ToString(dt.Rows[0]["CODE"]);
@@ -500,13 +500,13 @@ namespace cz.belletix.workflow.workflowbase
 		public bool CanUserActStep(Int64 idUser)
 		{
             string sel = @"SELECT COUNT(1) CNT FROM STEPOWNER WHERE IDSTEP = @IDSTEP AND IDUSER = @IDUSER AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-            ParameterCollection altr = new ParameterCollection(this.DB);
-			altr.AddLong("IDSTEP", this.ID);
-			altr.AddLong("IDUSER", idUser);
-			altr.AddDateTime("NOW", DateTime.Now);
+            ParameterCollection prms = new ParameterCollection(this.DB);
+			prms.AddLong("IDSTEP", this.ID);
+			prms.AddLong("IDUSER", idUser);
+			prms.AddDateTime("NOW", DateTime.Now);
 
 			DataTable dt = new DataTable();
-			this.DB.FillDataTable(dt, sel, altr);
+			this.DB.FillDataTable(dt, sel, prms);
 
 			return Convert.ToInt64(dt.Rows[0]["CNT"]) > 0;
 		}
@@ -723,13 +723,13 @@ namespace cz.belletix.workflow.workflowbase
 								AND ST.CODE = @STEPTEMPLATECODE AND GetObjectStateCode(S.IDSTEP, @NOW) != 'CANCELED'
 								ORDER BY DECODE(GetObjectStateCode(S.IDSTEP, @NOW), 'INPROCESS', 1, 'CLOSED', 2, 3), OS.VALIDFROM DESC";								
 				
-				ParameterCollection altr = new ParameterCollection(this.DB);
-				altr.AddLong("IDCURRENTSTEP", this.ID);
-				altr.AddString("STEPTEMPLATECODE", codeStepTemplateReturnTo);
-				altr.AddDateTime("NOW", DateTime.Now);
+				ParameterCollection prms = new ParameterCollection(this.DB);
+				prms.AddLong("IDCURRENTSTEP", this.ID);
+				prms.AddString("STEPTEMPLATECODE", codeStepTemplateReturnTo);
+				prms.AddDateTime("NOW", DateTime.Now);
 
 				DataTable dt = new DataTable();
-				this.DB.FillDataTable(dt, sel, altr);
+				this.DB.FillDataTable(dt, sel, prms);
 				// Throws when no live step of the process uses the return template. The catch below
 				// rolls back and wraps the error. Rows are ordered so an INPROCESS step is picked
 				// first, then a CLOSED one, then any other state but CANCELED, with the most recent
@@ -738,12 +738,12 @@ namespace cz.belletix.workflow.workflowbase
 				
 				//najít krok zobrazený jako další k předchozímu kroku (ještě neučiněno nic)
 				sel = @"SELECT IDSTEPAFTER FROM STEPSEQUENCE WHERE IDSTEPBEFORE = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
-				altr = new ParameterCollection(this.DB);
-				altr.AddLong("IDSTEP", idTargetStep);
-				altr.AddDateTime("NOW", DateTime.Now);
+				prms = new ParameterCollection(this.DB);
+				prms.AddLong("IDSTEP", idTargetStep);
+				prms.AddDateTime("NOW", DateTime.Now);
 
 				DataTable dtAfterTarget = new DataTable();
-				this.DB.FillDataTable(dtAfterTarget, sel, altr);
+				this.DB.FillDataTable(dtAfterTarget, sel, prms);
 				// Only the first live successor is followed. If the target step branches to
 				// several steps, only one branch is walked and cancelled.
 				Int64 idStepAfterTarget = Int64.MinValue;
@@ -752,12 +752,12 @@ namespace cz.belletix.workflow.workflowbase
 				
 				//najít řádek určující zobrazení aktuální šablony jako "neaktivní krok"
 				sel = @"SELECT IDSTEPSEQUENCE, IDSTEPBEFORE FROM STEPSEQUENCE WHERE IDSTEPAFTER = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
-				altr = new ParameterCollection(this.DB);
-				altr.AddLong("IDSTEP", idTargetStep);
-				altr.AddDateTime("NOW", DateTime.Now);
+				prms = new ParameterCollection(this.DB);
+				prms.AddLong("IDSTEP", idTargetStep);
+				prms.AddDateTime("NOW", DateTime.Now);
 
 				DataTable dtIntoTarget = new DataTable();
-				this.DB.FillDataTable(dtIntoTarget, sel, altr);
+				this.DB.FillDataTable(dtIntoTarget, sel, prms);
 				// This is the sequence link that points into the target step. It is later ended
 				// and redirected to the new copy, so the chain before the target stays connected.
 				Int64 idStepBeforeTarget = Int64.MinValue;
@@ -795,13 +795,13 @@ namespace cz.belletix.workflow.workflowbase
 				if (idSequenceIntoTarget != Int64.MinValue)
 				{
 					sel = "UPDATE STEPSEQUENCE SET VALIDTO = @VALIDTO WHERE IDSTEPSEQUENCE = @IDSEQ";
-					altr = new ParameterCollection(this.DB);
+					prms = new ParameterCollection(this.DB);
 					// The old link ends one second before theDate, and the new link starts at
 					// theDate. The two never overlap for a BETWEEN lookup, so the previous step
 					// always has exactly one current successor.
-					altr.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
-					altr.AddLong("IDSEQ", idSequenceIntoTarget);
-					this.DB.ExecuteNonQuery(sel, altr);
+					prms.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
+					prms.AddLong("IDSEQ", idSequenceIntoTarget);
+					this.DB.ExecuteNonQuery(sel, prms);
 
 					wfStepSequence sequenceIntoCopy = new wfStepSequence(this.mDB);
 					sequenceIntoCopy.IdStepBefore = idStepBeforeTarget;
@@ -824,12 +824,12 @@ namespace cz.belletix.workflow.workflowbase
 
 				//naplnit datatable s rulami kroku k editaci šablony zobrazení jako "další krok"
 				sel = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC, MANUALLYEDITED FROM STEPRULE WHERE ID0 = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";				
-				altr = new ParameterCollection(this.mDB);
-				altr.AddLong("IDSTEP", idTargetStep);				
-				altr.AddDateTime("NOW", DateTime.Now);
+				prms = new ParameterCollection(this.mDB);
+				prms.AddLong("IDSTEP", idTargetStep);				
+				prms.AddDateTime("NOW", DateTime.Now);
 
 				DataTable dtTargetRules = new DataTable();
-				this.mDB.FillDataTable(dtTargetRules, sel, altr);
+				this.mDB.FillDataTable(dtTargetRules, sel, prms);
 				
 				codePrefix = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
 
@@ -864,12 +864,12 @@ namespace cz.belletix.workflow.workflowbase
 				{					
 					codePrefix = "S/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
 					sel = @"UPDATE STEPSEQUENCE SET VALIDTO = @VALIDTO WHERE IDSTEPBEFORE = @IDBEF AND IDSTEPAFTER = @IDAFT AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-					altr = new ParameterCollection(this.DB);
-					altr.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
-					altr.AddLong("IDBEF", idFrom);
-					altr.AddLong("IDAFT", idTo);
-					altr.AddDateTime("NOW", DateTime.Now);
-					this.DB.ExecuteNonQuery(sel, altr);
+					prms = new ParameterCollection(this.DB);
+					prms.AddDateTime("VALIDTO", theDate.AddSeconds(-1));
+					prms.AddLong("IDBEF", idFrom);
+					prms.AddLong("IDAFT", idTo);
+					prms.AddDateTime("NOW", DateTime.Now);
+					this.DB.ExecuteNonQuery(sel, prms);
 
 					//cancel předchozí krok				
 					step = new wfStep(this.mDB, idTo);
@@ -878,11 +878,11 @@ namespace cz.belletix.workflow.workflowbase
 					//pokud se má generovat, pak
 					//založit nový krok					
 					sel = @"SELECT GENERATE FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE = @IDT";
-					altr = new ParameterCollection(this.DB);
-					altr.AddLong("IDT", step.IdStepTemplate);					
+					prms = new ParameterCollection(this.DB);
+					prms.AddLong("IDT", step.IdStepTemplate);					
 					// Only templates flagged GENERATE = 'Y' are recreated. When a step is not
 					// regenerated, the last copy stays the predecessor for the next pass.
-					bool willGenerate = this.DB.GetResult(sel, altr) == "Y";
+					bool willGenerate = this.DB.GetResult(sel, prms) == "Y";
 					Int64 idStepCopy = Int64.MinValue;
 					if (willGenerate)
 					{
@@ -913,12 +913,12 @@ namespace cz.belletix.workflow.workflowbase
 
 						//a naplnit jej intervaly ze zdrojového kroku
 						sel = @"SELECT CODEINTERVALTYPE, IDACTTYPE, IDSTEPINTERVALTEMPLATE, DAYS, MANUALLY FROM STEPINTERVAL WHERE IDSTEP = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-						altr = new ParameterCollection(this.mDB);
-						altr.AddLong("IDSTEP", idTo);				
-						altr.AddDateTime("NOW", DateTime.Now);
+						prms = new ParameterCollection(this.mDB);
+						prms.AddLong("IDSTEP", idTo);				
+						prms.AddDateTime("NOW", DateTime.Now);
 
 						DataTable dtIntervals = new DataTable();
-						this.mDB.FillDataTable(dtIntervals, sel, altr);
+						this.mDB.FillDataTable(dtIntervals, sel, prms);
 				
 						foreach (DataRow dr in dtIntervals.Rows)
 						{
@@ -937,12 +937,12 @@ namespace cz.belletix.workflow.workflowbase
 
 						//naplnit datatable s rulami kroku k editaci šablony zobrazení jako "další krok"
 						sel = @"SELECT IDSTEPRULETEMPLATE, ID0, RULEDESC, MANUALLYEDITED FROM STEPRULE WHERE ID0 = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
-						altr = new ParameterCollection(this.mDB);
-						altr.AddLong("IDSTEP", idTo);				
-						altr.AddDateTime("NOW", DateTime.Now);
+						prms = new ParameterCollection(this.mDB);
+						prms.AddLong("IDSTEP", idTo);				
+						prms.AddDateTime("NOW", DateTime.Now);
 
 						DataTable dtRules = new DataTable();
-						this.mDB.FillDataTable(dtRules, sel, altr);
+						this.mDB.FillDataTable(dtRules, sel, prms);
 				
 						codePrefix = "SR/" + theDate.Year + "/" + theDate.Month.ToString().PadLeft(2, ' ') + "/";
 
@@ -968,12 +968,12 @@ namespace cz.belletix.workflow.workflowbase
 
 					//najít krok zobrazený jako další k předchozímu kroku (než budeme kopírovat)
 					sel = @"SELECT IDSTEPAFTER FROM STEPSEQUENCE WHERE IDSTEPBEFORE = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO AND GetObjectStateCode(IDSTEPAFTER, @NOW) != 'CANCELED'";
-					altr = new ParameterCollection(this.DB);
-					altr.AddLong("IDSTEP", idTo);
-					altr.AddDateTime("NOW", DateTime.Now);
+					prms = new ParameterCollection(this.DB);
+					prms.AddLong("IDSTEP", idTo);
+					prms.AddDateTime("NOW", DateTime.Now);
 
 					DataTable dtNext = new DataTable();
-					this.DB.FillDataTable(dtNext, sel, altr);
+					this.DB.FillDataTable(dtNext, sel, prms);
 					Int64 idNextTo = Int64.MinValue;
 					if (dtNext.Rows.Count > 0)
 						idNextTo = Convert.ToInt64(dtNext.Rows[0]["IDSTEPAFTER"]);
