@@ -96,7 +96,7 @@ namespace cz.belletix.workflow.workflowbase
       string ids = string.Empty;
       for (int i = 0; i < idSteps.Length; i++)
       {
-        ids += (idSteps[i]).ToString() + ",";
+        ids += idSteps[i].ToString() + ",";
       }
       // Drops the trailing comma, e.g. {5, 8} becomes "5,8".
       ids = ids.Substring(0, ids.Length - 1);
@@ -121,7 +121,7 @@ namespace cz.belletix.workflow.workflowbase
 
       ArrayList ruleDescs = CreateRuleDescriptions(rules);
 
-      return ((RuleDescription[])ruleDescs.ToArray(typeof(RuleDescription)));
+      return (RuleDescription[])ruleDescs.ToArray(typeof(RuleDescription));
     }
 
     public static wfActionInfo[] GetActions(DBLib DB, long idStep, string codeLanguage)
@@ -240,81 +240,81 @@ namespace cz.belletix.workflow.workflowbase
       query_params.AddInt("IDPROCESS", idProcess);
       query_params.AddString("STATECODE", "INSERT");
       query_params.AddDateTime("NOW", DateTime.Now);
-      DataTable DT1 = new DataTable();
-      DB.FillDataTable(DT1, query, query_params);            
+      DataTable insertedTemplates = new DataTable();
+      DB.FillDataTable(insertedTemplates, query, query_params);            
 
       // toto obsahuje id krokov, ktore mozes pridat hned
-      string IDs = string.Empty;
+      string ids = string.Empty;
       // toto su krky STEPTEMPLATE, ktore zrazu budu obsahovat aj tie, ktore pridas za tymito IDSTEPTEMPLATE
       // je to preto, aby bol aspon nejaky odkaz z okap na STEPTEMPLATE do STEPTEMPLATESEQUENCE a mohlo sa hladat dopredu
-      string IDsTemplates = string.Empty;
-      // na ten ucel je to aj rozsirene o DECODE v tomto datasete, ale pravidlami sa bude joinovat nakonec s DT1
+      string decodePairs = string.Empty;
+      // na ten ucel je to aj rozsirene o DECODE v tomto datasete, ale pravidlami sa bude joinovat nakonec s insertedTemplates
 
       // no a kvoli tomu DECODE treba fungujuce poradie krokov
-      long IDStep = long.MinValue;
-      long IDStepP = wfProcess.GetActiveStepId(idProcess, DB);
-      // With no active step the walk is skipped, IDs stays empty and an empty DataSet is returned.
-      if (IDStepP != long.MinValue)
+      long idStepTemplate = long.MinValue;
+      long idActiveStep = wfProcess.GetActiveStepId(idProcess, DB);
+      // With no active step the walk is skipped, ids stays empty and an empty DataSet is returned.
+      if (idActiveStep != long.MinValue)
       {
-        wfStep stepP = new wfStep(DB, IDStepP);
-        IDStep = stepP.IdStepTemplate;
+        wfStep activeStep = new wfStep(DB, idActiveStep);
+        idStepTemplate = activeStep.IdStepTemplate;
       }
 
-      // poradie zabezpeci do "szt" z SEQ2NUMEvs
-      int szt = 0;
+      // poradie zabezpeci do "position" z SEQ2NUMEvs
+      int position = 0;
       // Walks STEPTEMPLATESEQUENCE forward from the active step's template, taking only the first
       // successor row each time; the loop ends when a template has no valid successor, so a cycle
       // in the sequence would not end.
-      while (IDStep != long.MinValue)
+      while (idStepTemplate != long.MinValue)
       {
         query = "SELECT IDSTEPTEMPLATEAFTER FROM STEPTEMPLATESEQUENCE WHERE IDSTEPTEMPLATEBEFORE = @IDSTEP AND @NOW BETWEEN VALIDFROM AND VALIDTO";
 
         query_params = new ParameterCollection(DB);
-        query_params.AddInt("IDSTEP", IDStep);
+        query_params.AddInt("IDSTEP", idStepTemplate);
         query_params.AddDateTime("NOW", DateTime.Now);       
 
-        DataTable DT2 = new DataTable();
-        DB.FillDataTable(DT2, query, query_params);
+        DataTable nextTemplates = new DataTable();
+        DB.FillDataTable(nextTemplates, query, query_params);
 
-        if (DT2.Rows.Count > 0)
+        if (nextTemplates.Rows.Count > 0)
         {
-          IDStep = Convert.ToInt64(DT2.Rows[0]["IDSTEPTEMPLATEAFTER"]);
-          DataRow[] RZ2 = DT1.Select("IDSTEPTEMPLATE = " + IDStep);
+          idStepTemplate = Convert.ToInt64(nextTemplates.Rows[0]["IDSTEPTEMPLATEAFTER"]);
+          DataRow[] inserted = insertedTemplates.Select("IDSTEPTEMPLATE = " + idStepTemplate);
           // Templates that already have a step in INSERT state are skipped and get no position
           // number.
-          if (RZ2.Length == 0)
+          if (inserted.Length == 0)
           {
-            IDs += IDStep + ", ";
+            ids += idStepTemplate + ", ";
             // Builds "id, position" pairs for the DECODE ordering, e.g. templates 7 then 9 give
             // "7, 0, 9, 1, " so 7 sorts first and anything unmatched sorts as 99.
-            IDsTemplates += IDStep + ", " + szt + ", ";
-            szt++;
+            decodePairs += idStepTemplate + ", " + position + ", ";
+            position++;
           }
         }
         else
         {
-          IDStep = long.MinValue;
+          idStepTemplate = long.MinValue;
         }
       }
 
-      DataSet DS = new DataSet();
-      DataTable DT3 = new DataTable();
-      DS.Tables.Add(DT3);
+      DataSet stepsToAdd = new DataSet();
+      DataTable stepTemplates = new DataTable();
+      stepsToAdd.Tables.Add(stepTemplates);
 
-      if (IDs.Length > 0)
+      if (ids.Length > 0)
       {
         query = "SELECT IDSTEPTEMPLATE, IDSTEPGROUPTEMPLATE, GetObjectName(IDSTEPTEMPLATE, @CODELANG, @NOW) " +
-                     "FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE IN (" + IDs.TrimEnd(',', ' ') + ") " +
-                     "ORDER BY DECODE(IDSTEPTEMPLATE, " + IDsTemplates + "99)";
+                     "FROM STEPTEMPLATE WHERE IDSTEPTEMPLATE IN (" + ids.TrimEnd(',', ' ') + ") " +
+                     "ORDER BY DECODE(IDSTEPTEMPLATE, " + decodePairs + "99)";
 
         query_params = new ParameterCollection(DB);
         query_params.AddString("CODELANG", GetDefaultLanguage());
         query_params.AddDateTime("NOW", DateTime.Now);
 
-        DB.FillDataTable(DT3, query, query_params);
+        DB.FillDataTable(stepTemplates, query, query_params);
       }
 
-      return DS;
+      return stepsToAdd;
     }
 
     public static void AddStep(DBLib DB, long idProcess, string[] CodeStepTemplate, RuleDescription[] ruleDescriptions,long idUser)
@@ -441,12 +441,12 @@ namespace cz.belletix.workflow.workflowbase
       query_params.AddString("CODE", codeProcessTemplate);
       query_params.AddDateTime("NOW", DateTime.Now);
 
-      DataTable stepPRUsTable = new DataTable();
-      DB.FillDataTable(stepPRUsTable, query, query_params);      
+      DataTable ruleTemplates = new DataTable();
+      DB.FillDataTable(ruleTemplates, query, query_params);      
 
       DataSet data = new DataSet();
 
-      data.Tables.Add(stepPRUsTable);
+      data.Tables.Add(ruleTemplates);
 
       return data;
 
@@ -466,12 +466,12 @@ namespace cz.belletix.workflow.workflowbase
       query_params.AddString("CODE", codeStepTemplate);
       query_params.AddDateTime("NOW", DateTime.Now);
 
-      DataTable stepPRUsTable = new DataTable();
-      DB.FillDataTable(stepPRUsTable, query, query_params);
+      DataTable ruleTemplates = new DataTable();
+      DB.FillDataTable(ruleTemplates, query, query_params);
 
       DataSet data = new DataSet();
 
-      data.Tables.Add(stepPRUsTable);
+      data.Tables.Add(ruleTemplates);
 
       return data;
 
