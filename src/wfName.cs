@@ -84,7 +84,7 @@ namespace cz.belletix.workflow.workflowbase
 			
 			// Only an exact single match counts as loaded; zero rows reset mID to 0 so a later
 			// Save inserts instead of updating.
-			if ((DS.NAM_NAME.Rows.Count == 1))
+			if (DS.NAM_NAME.Rows.Count == 1)
 			{
 				// Looks up the object this name is linked to right now; with several current links
 				// the first row wins, and with none ID0 keeps its default.

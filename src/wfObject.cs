@@ -84,25 +84,25 @@ namespace cz.belletix.workflow.workflowbase
             }
 
             wfname.Name = objectName;
-            long ret1 = wfname.Save(IdUser);
+            long nameSaveResult = wfname.Save(IdUser);
             // A name that was not saved is not linked.
-            if (ret1 < 0)
+            if (nameSaveResult < 0)
             {
                 this.mLastError = wfname.LastError;
-                return ret1;
+                return nameSaveResult;
             }
 
 
             // Links the name to this object; this also ends any other current link of that name.
-            long ret2 = wfname.AssocNameToObject(this.ID, IdLanguage, IdUser);
-            if (ret2 < 0)
+            long linkResult = wfname.AssocNameToObject(this.ID, IdLanguage, IdUser);
+            if (linkResult < 0)
             {
                 this.mLastError = wfname.LastError;
-                return ret2;
+                return linkResult;
             }
 
             // Returns 0 when the name text was unchanged, because Save skips the write.
-            return ret1;
+            return nameSaveResult;
         }
 
         /// <summary>

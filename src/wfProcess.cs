@@ -589,12 +589,12 @@ WHERE ID0 IN (SELECT IDSTEPTEMPLATE FROM STEPTEMPLATE WHERE IDPROCESSTEMPLATE = 
 
                 // Takes the first valid step template with this code. If none matches, dt.Rows[0]
                 // throws.
-                wfStepTemplate it = new wfStepTemplate(DB, Convert.ToInt64(dt.Rows[0]["IDSTEPTEMPLATE"]));
+                wfStepTemplate stepTemplate = new wfStepTemplate(DB, Convert.ToInt64(dt.Rows[0]["IDSTEPTEMPLATE"]));
 
                 sql = @"SELECT IDSTEPGROUP FROM STEPGROUP WHERE IDPROCESS = @IDPROCESS AND IDSTEPGROUPTEMPLATE = @IDSTEPGROUPTEMPLATE";
                 prms = new ParameterCollection(DB);
                 prms.AddLong("IDPROCESS", idProcess);
-                prms.AddLong("IDSTEPGROUPTEMPLATE", it.IdStepGroupTemplate);
+                prms.AddLong("IDSTEPGROUPTEMPLATE", stepTemplate.IdStepGroupTemplate);
                 dt = new System.Data.DataTable();
                 DB.FillDataTable(dt, sql, prms);
 
@@ -604,13 +604,13 @@ WHERE ID0 IN (SELECT IDSTEPTEMPLATE FROM STEPTEMPLATE WHERE IDPROCESSTEMPLATE = 
                 // Otherwise the existing group is reused.
                 if (dt.Rows.Count == 0)
                 {
-                    wfStepGroupTemplate sgt = new wfStepGroupTemplate(DB, it.IdStepGroupTemplate);
+                    wfStepGroupTemplate sgt = new wfStepGroupTemplate(DB, stepTemplate.IdStepGroupTemplate);
 
                     string codeSeq = "SG/" + dtNow.Year + "/" + dtNow.Month.ToString().PadLeft(2, ' ') + "/";
                     long nextVal = wfObject.GetSequenceNextVal(DB, codeSeq);
                     wfStepGroup sg = new wfStepGroup(DB);
 
-                    sg.IdStepGroupTemplate = it.IdStepGroupTemplate;
+                    sg.IdStepGroupTemplate = stepTemplate.IdStepGroupTemplate;
                     sg.Code = codeSeq + nextVal.ToString().PadLeft(6, ' ');
                     sg.Name = sgt.Name;
                     sg.IdProcess = idProcess;
@@ -628,10 +628,10 @@ WHERE ID0 IN (SELECT IDSTEPTEMPLATE FROM STEPTEMPLATE WHERE IDPROCESSTEMPLATE = 
                 long nextSequenceValue = wfObject.GetSequenceNextVal(DB, codeSequence);
                 wfStep s = new wfStep(DB);
 
-                s.IdStepTemplate = it.ID;
+                s.IdStepTemplate = stepTemplate.ID;
                 s.IdProcess = idProcess;
                 s.IdStepGroup = currIdStepGroup;
-                s.Name = it.Name;
+                s.Name = stepTemplate.Name;
                 s.Code = codeSequence + nextSequenceValue.ToString().PadLeft(6, ' ');
                 s.StateCode = "INSERT";
                 if (s.Save(idUser) < 0)
