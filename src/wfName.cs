@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using JamesBase;
 using cz.belletix.db;
-using cz.belletix.workflow.workflowbase;
 
 namespace cz.belletix.workflow.workflowbase
 {
@@ -67,7 +66,7 @@ namespace cz.belletix.workflow.workflowbase
 		/// <summary>
 		/// Reads the values of a specified Name
 		/// </summary>
-		/// <param name="ID">IDNAME of the specified record</param>
+		/// <param name="id">IDNAME of the specified record</param>
 		public override bool Load(long id)
 		{
 			// raise event
@@ -121,7 +120,7 @@ namespace cz.belletix.workflow.workflowbase
 		/// <summary>
 		/// Saves the Name into database or updates the values in database if specified name is not new.
 		/// </summary>
-		/// <param name="aIdUser">IdUser</param>
+		/// <param name="IdUser">IdUser</param>
 		/// <returns>Returns IDNAME of the Name or error code of event, which should cause an error</returns>
 		public long Save(long IdUser)
 		{
@@ -131,8 +130,8 @@ namespace cz.belletix.workflow.workflowbase
 		/// <summary>
 		/// Saves the Name into database or updates the values in database if specified name is not new.
 		/// </summary>
-		/// <param name="aIdUser">IdUser</param>
-		/// <param name="bSaveAlways">Always SAVE，bSaveAlways == True, </param>
+		/// <param name="IdUser">IdUser</param>
+		/// <param name="bSaveAlways">Always SAVE when bSaveAlways == True</param>
 		/// <returns>Returns IDNAME of the Name or error code of event, which should cause an error</returns>
 		public long Save(long IdUser, bool bSaveAlways)
 		{       
