@@ -19,11 +19,10 @@ namespace cz.belletix.workflow.workflowbase
             this.mCodeLanguage = DefaultLanguage;
         }
 
-        public wfObject(DBLib LibDb, long ID, string codeLanguage) : base(LibDb, ID)
+        public wfObject(DBLib LibDb, long ID, string codeLanguage) : base(LibDb)
         {
             this.mCodeLanguage = codeLanguage;
-            // The base constructor loaded the object in the default language; names and states
-            // are read again in this one.
+            // Loaded here, once the language is set, so names and states are read in it.
             Load(ID);
         }
 
